@@ -1,0 +1,9 @@
+namespace LANRAVEL.Core
+{
+    public enum AudioMultiplexing : byte
+    {
+        LeftAndRight,
+        LeftOnly,
+        RightOnly,
+    }
+}

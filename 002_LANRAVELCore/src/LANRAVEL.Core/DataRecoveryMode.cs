@@ -1,0 +1,11 @@
+namespace LANRAVEL.Core
+{
+    public enum DataRecoveryMode : byte {
+        Off,
+        Normal,
+        Tokenize,
+        NoCodes,
+        AltCod,
+        NrmlInit,
+    }
+}

@@ -1,0 +1,8 @@
+namespace LANRAVEL.Core
+{
+    public enum DecodeVid : byte {
+        Normal,
+        Black,
+        Green,
+    }
+}

@@ -1,0 +1,7 @@
+namespace LANRAVEL.Core
+{
+    public enum DecoderInput : byte {
+        Encoder,
+        Input1,
+    }
+}

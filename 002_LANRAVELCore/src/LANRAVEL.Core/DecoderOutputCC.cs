@@ -1,0 +1,7 @@
+namespace LANRAVEL.Core
+{
+    public enum DecoderOutputCC : byte {
+        Passthrough,
+        Delete,
+    }
+}

@@ -1,0 +1,9 @@
+namespace LANRAVEL.Core
+{
+    public enum DeviceExistence
+    {
+        Fictitious,
+        Tentative,
+        Real,
+    }
+}

@@ -1,0 +1,8 @@
+namespace LANRAVEL.Core
+{
+    public enum EthMode : byte {
+        Data,
+        Audio8,
+        Audio16,
+    }
+}

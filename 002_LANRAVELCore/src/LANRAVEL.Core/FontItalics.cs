@@ -1,0 +1,8 @@
+namespace LANRAVEL.Core
+{
+    public enum FontItalics : byte {
+        Normal,
+        Enabled,
+        Disabled,
+    }
+}

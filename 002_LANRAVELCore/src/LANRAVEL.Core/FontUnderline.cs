@@ -1,0 +1,8 @@
+namespace LANRAVEL.Core
+{
+    public enum FontUnderline : byte {
+        Normal,
+        Enabled,
+        Disabled,
+    }
+}

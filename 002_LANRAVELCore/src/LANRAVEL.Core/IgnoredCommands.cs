@@ -1,0 +1,8 @@
+namespace LANRAVEL.Core
+{
+    public enum IgnoredCommands : byte {
+        None,
+        Initialize,
+        All,
+    }
+}

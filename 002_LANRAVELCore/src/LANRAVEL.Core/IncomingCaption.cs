@@ -1,0 +1,7 @@
+namespace LANRAVEL.Core
+{
+    public enum IncomingCaption : byte {
+        Ignore,
+        ReEnc,
+    }
+}

@@ -1,0 +1,10 @@
+namespace LANRAVEL.Core
+{
+    public enum Opacity : byte {
+        Normal,
+        Opaque,
+        Flash,
+        Semitransparent,
+        Transparent,
+    }
+}

@@ -1,0 +1,10 @@
+namespace LANRAVEL.Core
+{
+    internal enum PacketType : byte {
+        Get,
+        Set,
+        Notify,
+        Ack,
+        Nak,
+    }
+}

@@ -1,0 +1,11 @@
+namespace LANRAVEL.Core
+{
+    internal enum PortType
+    {
+        Unknown,
+        AppManagement,
+        AppSerial1,
+        AppSerial2,
+        Bootloader,
+    }
+}

@@ -1,0 +1,7 @@
+namespace LANRAVEL.Core
+{
+    public enum S2S : byte {
+        Disabled,
+        Enabled,
+    }
+}
