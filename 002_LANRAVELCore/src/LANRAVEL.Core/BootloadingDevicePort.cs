@@ -20,7 +20,7 @@ namespace LANRAVEL.Core
 {
     internal static class StreamExtensions
     {
-        public static int ReadExactly(this Stream stream, Span<byte> buffer)
+        public static int ReadUpTo(this Stream stream, Span<byte> buffer)
         {
             int offset = 0;
             int read;
@@ -78,7 +78,7 @@ namespace LANRAVEL.Core
                     await SendSrecCommand(S0, overallTokenSource.Token);
                     while (true)
                     {
-                        int read = stream.ReadExactly(chunkBuffer.AsSpan(0, CHUNK_SIZE));
+                        int read = stream.ReadUpTo(chunkBuffer.AsSpan(0, CHUNK_SIZE));
                         if (read == 0)
                             break;
                         timeoutTokenSource.CancelAfter(5000);

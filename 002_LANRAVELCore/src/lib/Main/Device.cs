@@ -13,7 +13,6 @@ using System.Text.Json.Serialization;
 using System.Threading;
 using System.Threading.Tasks;
 using Windows.Devices.SerialCommunication;
-using static LANRAVEL.Core.Utilities.Guard;
 
 namespace LANRAVEL.Core
 {
@@ -68,7 +67,7 @@ namespace LANRAVEL.Core
         }
 
         private BootloadingDevicePort BootloadingDevicePort => managementPort as BootloadingDevicePort ?? throw new InvalidModeException(Mode, DeviceMode.Bootloader);
-        public async Task DownloadUpdatePackageAsync(Stream stream, CancellationToken cancellationToken)
+        public async Task DownloadUpdatePackageAsync(Stream stream, CancellationToken cancellationToken = default)
         {
             Log.Information("Reading update package");
 

@@ -157,7 +157,7 @@ namespace LANRAVEL.Core
 
 			// Create and/or promote this Device
 			Device device = devices.Promote(port.Serial, existence, out DeviceExistence oldExistence);
-			if (oldExistence == DeviceExistence.None)
+			if (oldExistence == DeviceExistence.Fictitious)
 			{
 				// This was never seen before (create)
 				Log.Information(@"Serial port {Port} belongs to new device {Device}", port, device.Id);
@@ -317,8 +317,8 @@ namespace LANRAVEL.Core
 					{
 						switch (device.Mode)
 						{
-							case DeviceMode.Application:
-							case DeviceMode.ApplicationPlusTraffic:
+							case DeviceMode.ConnectingToApp:
+							case DeviceMode.App:
 								// This device is likely gone
 								Log.Information(@"App management port has become inactive; notifying device");
 								device.StopManagementPort();
@@ -354,7 +354,9 @@ namespace LANRAVEL.Core
 						switch (device.Mode)
 						{
 							case DeviceMode.Bootloader:
-							case DeviceMode.Recovery:
+							case DeviceMode.UpdatingApp:
+							case DeviceMode.UpdatingFpga:
+							case DeviceMode.FinalizingUpdate:
 								// This device is likely gone
 								Log.Information(@"Bootloader port has become inactive; notifying device");
 								device.StopManagementPort();

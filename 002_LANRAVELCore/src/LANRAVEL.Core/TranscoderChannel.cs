@@ -1,0 +1,9 @@
+namespace LANRAVEL.Core
+{
+    public enum TranscoderChannel : byte {
+        CC1,
+        CC2,
+        CC3,
+        CC4,
+    }
+}

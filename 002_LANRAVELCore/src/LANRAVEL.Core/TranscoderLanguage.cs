@@ -1,0 +1,8 @@
+namespace LANRAVEL.Core
+{
+    public enum TranscoderLanguage : byte {
+        English,
+        Spanish,
+        French,
+    }
+}

@@ -1,0 +1,10 @@
+namespace LANRAVEL.Core
+{
+    public enum VChipAdvisory : byte {
+        Disabled,
+        Mpa,
+        Ustv,
+        CanadianEnglish,
+        CanadianFrench,
+    }
+}
