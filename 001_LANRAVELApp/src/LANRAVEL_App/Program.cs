@@ -337,7 +337,7 @@ ON CONFLICT(id) DO UPDATE SET name=excluded.name;
                 .WriteTo.Debug(outputTemplate: "[{Timestamp:HH:mm:ss} {Level:u3}] {Message:lj}{NewLine}{Exception}")
                 .WriteTo.Async(a => a.File(
                     new Serilog.Formatting.Compact.CompactJsonFormatter(),
-                    Program.SettingsDirectory + "\\log.json",
+                    Path.Combine(Program.SettingsDirectory, "log.json"),
                     fileSizeLimitBytes: 1024 * 1024 * 1024,
                     rollingInterval: RollingInterval.Day));
         }
@@ -383,7 +383,7 @@ ON CONFLICT(id) DO UPDATE SET name=excluded.name;
                     Log.Fatal("Could not create settings directory {Directory}", settingsDir);
                 }
 
-                DeviceNames = new DeviceNames($"Data Source={SettingsDirectory}\\settings.db");
+                DeviceNames = new DeviceNames($"Data Source={Path.Combine(SettingsDirectory, "settings.db")}");
 
                 DeviceManager.Start();
                 CreateHostBuilder(args).Build().Run();

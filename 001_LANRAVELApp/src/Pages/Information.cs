@@ -281,13 +281,13 @@ namespace LANRAVEL.App.Pages
 		{
 			get
 			{
-				if (Device.Mode != DeviceMode.EncoderApplication) return "";
+				if (Device.Mode != DeviceMode.App) return "";
 				switch (Device.LiftLines)
 				{
 					case LANRAVEL.Core.LiftLines.Lower2Lines: return "Lower 2 Lines";
 					case LANRAVEL.Core.LiftLines.Lower3Lines: return "Lower 3 Lines";
 					case LANRAVEL.Core.LiftLines.Lower4Lines: return "Lower 4 Lines";
-					case LANRAVEL.Core.LiftLines.Top4Lines: return "to Top 4 Lines";
+					case LANRAVEL.Core.LiftLines.AllToTop4: return "to Top 4 Lines";
 
 					default: return $"UNTRANSLATED {Device.LiftLines}";
 				}
@@ -298,163 +298,163 @@ namespace LANRAVEL.App.Pages
 		{
 			get
 			{
-				if (Device.Mode != DeviceMode.EncoderApplication) return MudBlazor.Icons.Material.TwoTone.Circle;
+				if (Device.Mode != DeviceMode.App) return MudBlazor.Icons.Material.TwoTone.Circle;
 				return Device.USB1 ? MudBlazor.Icons.Material.Filled.Circle : MudBlazor.Icons.Material.TwoTone.Circle;
 			}
 		}
-		private MudBlazor.Color USB1Color { get => Device.Mode == DeviceMode.EncoderApplication ? (Device.USB1 ? MudBlazor.Color.Success : MudBlazor.Color.Default) : MudBlazor.Color.Default; }
+		private MudBlazor.Color USB1Color { get => Device.Mode == DeviceMode.App ? (Device.USB1 ? MudBlazor.Color.Success : MudBlazor.Color.Default) : MudBlazor.Color.Default; }
 
 		private string USB2Icon
 		{
 			get
 			{
-				if (Device.Mode != DeviceMode.EncoderApplication) return MudBlazor.Icons.Material.TwoTone.Circle;
+				if (Device.Mode != DeviceMode.App) return MudBlazor.Icons.Material.TwoTone.Circle;
 				return Device.USB2 ? MudBlazor.Icons.Material.Filled.Circle : MudBlazor.Icons.Material.TwoTone.Circle;
 			}
 		}
-		private MudBlazor.Color USB2Color { get => Device.Mode == DeviceMode.EncoderApplication ? (Device.USB2 ? MudBlazor.Color.Success : MudBlazor.Color.Default) : MudBlazor.Color.Default; }
+		private MudBlazor.Color USB2Color { get => Device.Mode == DeviceMode.App ? (Device.USB2 ? MudBlazor.Color.Success : MudBlazor.Color.Default) : MudBlazor.Color.Default; }
 
 		private string USBIcon
 		{
 			get
 			{
-				if (Device.Mode != DeviceMode.EncoderApplication) return MudBlazor.Icons.Material.TwoTone.Circle;
+				if (Device.Mode != DeviceMode.App) return MudBlazor.Icons.Material.TwoTone.Circle;
 				return Device.USBAudio ? MudBlazor.Icons.Material.Filled.Circle : MudBlazor.Icons.Material.TwoTone.Circle;
 			}
 		}
-		private MudBlazor.Color USBColor { get => Device.Mode == DeviceMode.EncoderApplication ? (Device.USBAudio ? MudBlazor.Color.Success : MudBlazor.Color.Default) : MudBlazor.Color.Default; }
+		private MudBlazor.Color USBColor { get => Device.Mode == DeviceMode.App ? (Device.USBAudio ? MudBlazor.Color.Success : MudBlazor.Color.Default) : MudBlazor.Color.Default; }
 
 		private string PlayerIcon
 		{
 			get
 			{
-				if (Device.Mode != DeviceMode.EncoderApplication) return MudBlazor.Icons.Material.TwoTone.Circle;
+				if (Device.Mode != DeviceMode.App) return MudBlazor.Icons.Material.TwoTone.Circle;
 				return Device.PlayerConnected ? MudBlazor.Icons.Material.Filled.Circle : MudBlazor.Icons.Material.TwoTone.Circle;
 			}
 		}
-		private MudBlazor.Color PlayerColor { get => Device.Mode == DeviceMode.EncoderApplication ? (Device.PlayerConnected ? MudBlazor.Color.Success : MudBlazor.Color.Default) : MudBlazor.Color.Default; }
+		private MudBlazor.Color PlayerColor { get => Device.Mode == DeviceMode.App ? (Device.PlayerConnected ? MudBlazor.Color.Success : MudBlazor.Color.Default) : MudBlazor.Color.Default; }
 
 		private string XDSIcon
 		{
 			get
 			{
-				if (Device.Mode != DeviceMode.EncoderApplication) return MudBlazor.Icons.Material.TwoTone.Circle;
+				if (Device.Mode != DeviceMode.App) return MudBlazor.Icons.Material.TwoTone.Circle;
 				return Device.XDS ? MudBlazor.Icons.Material.Filled.Circle : MudBlazor.Icons.Material.TwoTone.Circle;
 			}
 		}
-		private MudBlazor.Color XDSColor { get => Device.Mode == DeviceMode.EncoderApplication ? (Device.XDS ? MudBlazor.Color.Success : MudBlazor.Color.Default) : MudBlazor.Color.Default; }
+		private MudBlazor.Color XDSColor { get => Device.Mode == DeviceMode.App ? (Device.XDS ? MudBlazor.Color.Success : MudBlazor.Color.Default) : MudBlazor.Color.Default; }
 
 		private string LiftEnableIcon
 		{
 			get
 			{
-				if (Device.Mode != DeviceMode.EncoderApplication) return MudBlazor.Icons.Material.TwoTone.Circle;
+				if (Device.Mode != DeviceMode.App) return MudBlazor.Icons.Material.TwoTone.Circle;
 				return Device.LiftEnable ? MudBlazor.Icons.Material.Filled.Circle : MudBlazor.Icons.Material.TwoTone.Circle;
 			}
 		}
-		private MudBlazor.Color LiftEnableColor { get => Device.Mode == DeviceMode.EncoderApplication ? (Device.LiftEnable ? MudBlazor.Color.Success : MudBlazor.Color.Default) : MudBlazor.Color.Default; }
+		private MudBlazor.Color LiftEnableColor { get => Device.Mode == DeviceMode.App ? (Device.LiftEnable ? MudBlazor.Color.Success : MudBlazor.Color.Default) : MudBlazor.Color.Default; }
 
 		private string BypassIcon
 		{
 			get
 			{
-				if (Device.Mode != DeviceMode.EncoderApplication) return MudBlazor.Icons.Material.TwoTone.Circle;
+				if (Device.Mode != DeviceMode.App) return MudBlazor.Icons.Material.TwoTone.Circle;
 				return Device.Bypass ? MudBlazor.Icons.Material.Filled.Circle : MudBlazor.Icons.Material.TwoTone.Circle;
 			}
 		}
-		private MudBlazor.Color BypassColor { get => Device.Mode == DeviceMode.EncoderApplication ? (Device.Bypass ? MudBlazor.Color.Success : MudBlazor.Color.Default) : MudBlazor.Color.Default; }
+		private MudBlazor.Color BypassColor { get => Device.Mode == DeviceMode.App ? (Device.Bypass ? MudBlazor.Color.Success : MudBlazor.Color.Default) : MudBlazor.Color.Default; }
 
 		private string DecodeSwitchIcon
 		{
 			get
 			{
-				if (Device.Mode != DeviceMode.EncoderApplication) return MudBlazor.Icons.Material.TwoTone.Circle;
+				if (Device.Mode != DeviceMode.App) return MudBlazor.Icons.Material.TwoTone.Circle;
 				return Device.DecodeSwitch ? MudBlazor.Icons.Material.Filled.Circle : MudBlazor.Icons.Material.TwoTone.Circle;
 			}
 		}
-		private MudBlazor.Color DecodeSwitchColor { get => Device.Mode == DeviceMode.EncoderApplication ? (Device.DecodeSwitch ? MudBlazor.Color.Success : MudBlazor.Color.Default) : MudBlazor.Color.Default; }
+		private MudBlazor.Color DecodeSwitchColor { get => Device.Mode == DeviceMode.App ? (Device.DecodeSwitch ? MudBlazor.Color.Success : MudBlazor.Color.Default) : MudBlazor.Color.Default; }
 
 		private string Field1SwitchIcon
 		{
 			get
 			{
-				if (Device.Mode != DeviceMode.EncoderApplication) return MudBlazor.Icons.Material.TwoTone.Circle;
+				if (Device.Mode != DeviceMode.App) return MudBlazor.Icons.Material.TwoTone.Circle;
 				return Device.Field1Switch ? MudBlazor.Icons.Material.Filled.Circle : MudBlazor.Icons.Material.TwoTone.Circle;
 			}
 		}
-		private MudBlazor.Color Field1SwitchColor { get => Device.Mode == DeviceMode.EncoderApplication ? (Device.Field1Switch ? MudBlazor.Color.Success : MudBlazor.Color.Default) : MudBlazor.Color.Default; }
+		private MudBlazor.Color Field1SwitchColor { get => Device.Mode == DeviceMode.App ? (Device.Field1Switch ? MudBlazor.Color.Success : MudBlazor.Color.Default) : MudBlazor.Color.Default; }
 
 
 		private string GPI5Icon
 		{
 			get
 			{
-				if (Device.Mode != DeviceMode.EncoderApplication) return MudBlazor.Icons.Material.TwoTone.Circle;
+				if (Device.Mode != DeviceMode.App) return MudBlazor.Icons.Material.TwoTone.Circle;
 				return Device.GPI5 ? MudBlazor.Icons.Material.Filled.Circle : MudBlazor.Icons.Material.TwoTone.Circle;
 			}
 		}
-		private MudBlazor.Color GPI5Color { get => Device.Mode == DeviceMode.EncoderApplication ? (Device.GPI5 ? MudBlazor.Color.Success : MudBlazor.Color.Default) : MudBlazor.Color.Default; }
+		private MudBlazor.Color GPI5Color { get => Device.Mode == DeviceMode.App ? (Device.GPI5 ? MudBlazor.Color.Success : MudBlazor.Color.Default) : MudBlazor.Color.Default; }
 
 		private string GPI6Icon
 		{
 			get
 			{
-				if (Device.Mode != DeviceMode.EncoderApplication) return MudBlazor.Icons.Material.TwoTone.Circle;
+				if (Device.Mode != DeviceMode.App) return MudBlazor.Icons.Material.TwoTone.Circle;
 				return Device.GPI6 ? MudBlazor.Icons.Material.Filled.Circle : MudBlazor.Icons.Material.TwoTone.Circle;
 			}
 		}
-		private MudBlazor.Color GPI6Color { get => Device.Mode == DeviceMode.EncoderApplication ? (Device.GPI6 ? MudBlazor.Color.Success : MudBlazor.Color.Default) : MudBlazor.Color.Default; }
+		private MudBlazor.Color GPI6Color { get => Device.Mode == DeviceMode.App ? (Device.GPI6 ? MudBlazor.Color.Success : MudBlazor.Color.Default) : MudBlazor.Color.Default; }
 
 		private string GPI7Icon
 		{
 			get
 			{
-				if (Device.Mode != DeviceMode.EncoderApplication) return MudBlazor.Icons.Material.TwoTone.Circle;
+				if (Device.Mode != DeviceMode.App) return MudBlazor.Icons.Material.TwoTone.Circle;
 				return Device.GPI7 ? MudBlazor.Icons.Material.Filled.Circle : MudBlazor.Icons.Material.TwoTone.Circle;
 			}
 		}
-		private MudBlazor.Color GPI7Color { get => Device.Mode == DeviceMode.EncoderApplication ? (Device.GPI7 ? MudBlazor.Color.Success : MudBlazor.Color.Default) : MudBlazor.Color.Default; }
+		private MudBlazor.Color GPI7Color { get => Device.Mode == DeviceMode.App ? (Device.GPI7 ? MudBlazor.Color.Success : MudBlazor.Color.Default) : MudBlazor.Color.Default; }
 
 		private string GPI8Icon
 		{
 			get
 			{
-				if (Device.Mode != DeviceMode.EncoderApplication) return MudBlazor.Icons.Material.TwoTone.Circle;
+				if (Device.Mode != DeviceMode.App) return MudBlazor.Icons.Material.TwoTone.Circle;
 				return Device.GPI8 ? MudBlazor.Icons.Material.Filled.Circle : MudBlazor.Icons.Material.TwoTone.Circle;
 			}
 		}
-		private MudBlazor.Color GPI8Color { get => Device.Mode == DeviceMode.EncoderApplication ? (Device.GPI8 ? MudBlazor.Color.Success : MudBlazor.Color.Default) : MudBlazor.Color.Default; }
+		private MudBlazor.Color GPI8Color { get => Device.Mode == DeviceMode.App ? (Device.GPI8 ? MudBlazor.Color.Success : MudBlazor.Color.Default) : MudBlazor.Color.Default; }
 
 
 		private string Power1Icon
 		{
 			get
 			{
-				if (Device.Mode != DeviceMode.EncoderApplication) return MudBlazor.Icons.Material.TwoTone.Circle;
+				if (Device.Mode != DeviceMode.App) return MudBlazor.Icons.Material.TwoTone.Circle;
 				return Device.Power1 ? MudBlazor.Icons.Material.Filled.Circle : MudBlazor.Icons.Material.TwoTone.Circle;
 			}
 		}
-		private MudBlazor.Color Power1Color { get => Device.Mode == DeviceMode.EncoderApplication ? (Device.Power1 ? MudBlazor.Color.Success : MudBlazor.Color.Default) : MudBlazor.Color.Default; }
+		private MudBlazor.Color Power1Color { get => Device.Mode == DeviceMode.App ? (Device.Power1 ? MudBlazor.Color.Success : MudBlazor.Color.Default) : MudBlazor.Color.Default; }
 
 		private string Power2Icon
 		{
 			get
 			{
-				if (Device.Mode != DeviceMode.EncoderApplication) return MudBlazor.Icons.Material.TwoTone.Circle;
+				if (Device.Mode != DeviceMode.App) return MudBlazor.Icons.Material.TwoTone.Circle;
 				return Device.Power2 ? MudBlazor.Icons.Material.Filled.Circle : MudBlazor.Icons.Material.TwoTone.Circle;
 			}
 		}
-		private MudBlazor.Color Power2Color { get => Device.Mode == DeviceMode.EncoderApplication ? (Device.Power2 ? MudBlazor.Color.Success : MudBlazor.Color.Default) : MudBlazor.Color.Default; }
+		private MudBlazor.Color Power2Color { get => Device.Mode == DeviceMode.App ? (Device.Power2 ? MudBlazor.Color.Success : MudBlazor.Color.Default) : MudBlazor.Color.Default; }
 
 		private string GPIIcon
 		{
 			get
 			{
-				if (Device.Mode != DeviceMode.EncoderApplication) return MudBlazor.Icons.Material.TwoTone.Circle;
+				if (Device.Mode != DeviceMode.App) return MudBlazor.Icons.Material.TwoTone.Circle;
 				return Device.GPI ? MudBlazor.Icons.Material.Filled.Circle : MudBlazor.Icons.Material.TwoTone.Circle;
 			}
 		}
-		private MudBlazor.Color GPIColor { get => Device.Mode == DeviceMode.EncoderApplication ? (Device.GPI ? MudBlazor.Color.Success : MudBlazor.Color.Default) : MudBlazor.Color.Default; }
+		private MudBlazor.Color GPIColor { get => Device.Mode == DeviceMode.App ? (Device.GPI ? MudBlazor.Color.Success : MudBlazor.Color.Default) : MudBlazor.Color.Default; }
 
 
 
@@ -462,67 +462,67 @@ namespace LANRAVEL.App.Pages
 		{
 			get
 			{
-				if (Device.Mode != DeviceMode.EncoderApplication) return MudBlazor.Icons.Material.TwoTone.Circle;
+				if (Device.Mode != DeviceMode.App) return MudBlazor.Icons.Material.TwoTone.Circle;
 				return Device.Encode ? MudBlazor.Icons.Material.Filled.Circle : MudBlazor.Icons.Material.TwoTone.Circle;
 			}
 		}
-		private MudBlazor.Color EncodeColor { get => Device.Mode == DeviceMode.EncoderApplication ? (Device.Encode ? MudBlazor.Color.Success : MudBlazor.Color.Default) : MudBlazor.Color.Default; }
+		private MudBlazor.Color EncodeColor { get => Device.Mode == DeviceMode.App ? (Device.Encode ? MudBlazor.Color.Success : MudBlazor.Color.Default) : MudBlazor.Color.Default; }
 
 		private string Serial1Icon
 		{
 			get
 			{
-				if (Device.Mode != DeviceMode.EncoderApplication) return MudBlazor.Icons.Material.TwoTone.Circle;
+				if (Device.Mode != DeviceMode.App) return MudBlazor.Icons.Material.TwoTone.Circle;
 				return Device.Serial1 ? MudBlazor.Icons.Material.Filled.Circle : MudBlazor.Icons.Material.TwoTone.Circle;
 			}
 		}
-		private MudBlazor.Color Serial1Color { get => Device.Mode == DeviceMode.EncoderApplication ? (Device.Serial1 ? MudBlazor.Color.Success : MudBlazor.Color.Default) : MudBlazor.Color.Default; }
+		private MudBlazor.Color Serial1Color { get => Device.Mode == DeviceMode.App ? (Device.Serial1 ? MudBlazor.Color.Success : MudBlazor.Color.Default) : MudBlazor.Color.Default; }
 
 		private string Serial2Icon
 		{
 			get
 			{
-				if (Device.Mode != DeviceMode.EncoderApplication) return MudBlazor.Icons.Material.TwoTone.Circle;
+				if (Device.Mode != DeviceMode.App) return MudBlazor.Icons.Material.TwoTone.Circle;
 				return Device.Serial2 ? MudBlazor.Icons.Material.Filled.Circle : MudBlazor.Icons.Material.TwoTone.Circle;
 			}
 		}
-		private MudBlazor.Color Serial2Color { get => Device.Mode == DeviceMode.EncoderApplication ? (Device.Serial2 ? MudBlazor.Color.Success : MudBlazor.Color.Default) : MudBlazor.Color.Default; }
+		private MudBlazor.Color Serial2Color { get => Device.Mode == DeviceMode.App ? (Device.Serial2 ? MudBlazor.Color.Success : MudBlazor.Color.Default) : MudBlazor.Color.Default; }
 
 		private string Ethernet1Icon
 		{
 			get
 			{
-				if (Device.Mode != DeviceMode.EncoderApplication) return MudBlazor.Icons.Material.TwoTone.Circle;
+				if (Device.Mode != DeviceMode.App) return MudBlazor.Icons.Material.TwoTone.Circle;
 				return Device.Ethernet1 ? MudBlazor.Icons.Material.Filled.Circle : MudBlazor.Icons.Material.TwoTone.Circle;
 			}
 		}
-		private MudBlazor.Color Ethernet1Color { get => Device.Mode == DeviceMode.EncoderApplication ? (Device.Ethernet1 ? MudBlazor.Color.Success : MudBlazor.Color.Default) : MudBlazor.Color.Default; }
+		private MudBlazor.Color Ethernet1Color { get => Device.Mode == DeviceMode.App ? (Device.Ethernet1 ? MudBlazor.Color.Success : MudBlazor.Color.Default) : MudBlazor.Color.Default; }
 
 		private string Ethernet2Icon
 		{
 			get
 			{
-				if (Device.Mode != DeviceMode.EncoderApplication) return MudBlazor.Icons.Material.TwoTone.Circle;
+				if (Device.Mode != DeviceMode.App) return MudBlazor.Icons.Material.TwoTone.Circle;
 				return Device.Ethernet2 ? MudBlazor.Icons.Material.Filled.Circle : MudBlazor.Icons.Material.TwoTone.Circle;
 			}
 		}
-		private MudBlazor.Color Etherent2Color { get => Device.Mode == DeviceMode.EncoderApplication ? (Device.Ethernet2 ? MudBlazor.Color.Success : MudBlazor.Color.Default) : MudBlazor.Color.Default; }
+		private MudBlazor.Color Etherent2Color { get => Device.Mode == DeviceMode.App ? (Device.Ethernet2 ? MudBlazor.Color.Success : MudBlazor.Color.Default) : MudBlazor.Color.Default; }
 
 		private string AudioIcon
 		{
 			get
 			{
-				if (Device.Mode != DeviceMode.EncoderApplication) return MudBlazor.Icons.Material.TwoTone.Circle;
+				if (Device.Mode != DeviceMode.App) return MudBlazor.Icons.Material.TwoTone.Circle;
 				return Device.AudioPresent ? MudBlazor.Icons.Material.Filled.Circle : MudBlazor.Icons.Material.TwoTone.Circle;
 			}
 		}
-		private MudBlazor.Color AudioColor { get => Device.Mode == DeviceMode.EncoderApplication ? (Device.AudioPresent ? MudBlazor.Color.Success : MudBlazor.Color.Default) : MudBlazor.Color.Default; }
+		private MudBlazor.Color AudioColor { get => Device.Mode == DeviceMode.App ? (Device.AudioPresent ? MudBlazor.Color.Success : MudBlazor.Color.Default) : MudBlazor.Color.Default; }
 
 		private MudBlazor.Color VideoColor
 		{
 			get
 			{
-				if (Device.Mode != DeviceMode.EncoderApplication) return MudBlazor.Color.Default;
+				if (Device.Mode != DeviceMode.App) return MudBlazor.Color.Default;
 				if (!Device.VideoLocked) return MudBlazor.Color.Error;
 				return Device.FaultBridge ? MudBlazor.Color.Warning : MudBlazor.Color.Success;
 			}
@@ -532,22 +532,22 @@ namespace LANRAVEL.App.Pages
 		{
 			get
 			{
-				if (Device.Mode != DeviceMode.EncoderApplication) return MudBlazor.Icons.Material.TwoTone.Circle;
+				if (Device.Mode != DeviceMode.App) return MudBlazor.Icons.Material.TwoTone.Circle;
 				return Device.ActiveData ? MudBlazor.Icons.Material.Filled.Circle : MudBlazor.Icons.Material.TwoTone.Circle;
 			}
 		}
-		private MudBlazor.Color DataColor { get => Device.Mode == DeviceMode.EncoderApplication ? (Device.ActiveData ? MudBlazor.Color.Success : MudBlazor.Color.Default) : MudBlazor.Color.Default; }
+		private MudBlazor.Color DataColor { get => Device.Mode == DeviceMode.App ? (Device.ActiveData ? MudBlazor.Color.Success : MudBlazor.Color.Default) : MudBlazor.Color.Default; }
 
-		private MudBlazor.Color FaultsColor { get => Device.Mode == DeviceMode.EncoderApplication ? (Device.ActiveFaults ? MudBlazor.Color.Error : MudBlazor.Color.Success) : MudBlazor.Color.Default; }
-		private MudBlazor.Color Fault1Color { get => Device.Mode == DeviceMode.EncoderApplication ? (Device.Fault1 ? MudBlazor.Color.Error : MudBlazor.Color.Success) : MudBlazor.Color.Default; }
-		private MudBlazor.Color Fault2Color { get => Device.Mode == DeviceMode.EncoderApplication ? (Device.Fault2 ? MudBlazor.Color.Error : MudBlazor.Color.Success) : MudBlazor.Color.Default; }
-		private MudBlazor.Color Fault3Color { get => Device.Mode == DeviceMode.EncoderApplication ? (Device.Fault3 ? MudBlazor.Color.Error : MudBlazor.Color.Success) : MudBlazor.Color.Default; }
+		private MudBlazor.Color FaultsColor { get => Device.Mode == DeviceMode.App ? (Device.ActiveFaults ? MudBlazor.Color.Error : MudBlazor.Color.Success) : MudBlazor.Color.Default; }
+		private MudBlazor.Color Fault1Color { get => Device.Mode == DeviceMode.App ? (Device.Fault1 ? MudBlazor.Color.Error : MudBlazor.Color.Success) : MudBlazor.Color.Default; }
+		private MudBlazor.Color Fault2Color { get => Device.Mode == DeviceMode.App ? (Device.Fault2 ? MudBlazor.Color.Error : MudBlazor.Color.Success) : MudBlazor.Color.Default; }
+		private MudBlazor.Color Fault3Color { get => Device.Mode == DeviceMode.App ? (Device.Fault3 ? MudBlazor.Color.Error : MudBlazor.Color.Success) : MudBlazor.Color.Default; }
 
 		private string InputStatus1
 		{
 			get
 			{
-				if (Device.Mode != DeviceMode.EncoderApplication) return "";
+				if (Device.Mode != DeviceMode.App) return "";
 				switch (Device.VideoStandard)
 				{
 					case VideoStandards.SD: return "SD";
@@ -563,7 +563,7 @@ namespace LANRAVEL.App.Pages
 		{
 			get
 			{
-				if (Device.Mode != DeviceMode.EncoderApplication) return "";
+				if (Device.Mode != DeviceMode.App) return "";
 				switch (Device.VideoFormat)
 				{
 					case VideoFormats.Ntsc525_59_94: return "525I 59.94Hz";
@@ -603,7 +603,7 @@ namespace LANRAVEL.App.Pages
 		{
 			get
 			{
-				if (Device.Mode != DeviceMode.EncoderApplication) return "";
+				if (Device.Mode != DeviceMode.App) return "";
 				switch (Device.CurrentField1Mode)
 				{
 					case CurrentFieldMode.None: return "None";
@@ -612,8 +612,8 @@ namespace LANRAVEL.App.Pages
 					case CurrentFieldMode.Null: return "Null";
 					case CurrentFieldMode.Ready: return "Ready";
 					case CurrentFieldMode.Insert: return "Insert";
-					case CurrentFieldMode.Received: return "Newswire2";
-					case CurrentFieldMode.Decoded: return "Newswire3";
+					case CurrentFieldMode.Newswire2: return "Newswire2";
+					case CurrentFieldMode.Newswire3: return "Newswire3";
 					case CurrentFieldMode.Bridge: return "Bridge";
 					case CurrentFieldMode.Test: return "Test";
 					case CurrentFieldMode.RemoteBypass: return "Remote bypass";
@@ -626,12 +626,12 @@ namespace LANRAVEL.App.Pages
 		{
 			get
 			{
-				if (Device.Mode != DeviceMode.EncoderApplication) return "";
+				if (Device.Mode != DeviceMode.App) return "";
 				switch (Device.CurrentField1Port)
 				{
-					case EncoderPort.Invalid: return "None";
-					case EncoderPort.Usb1: return "USB 1";
-					case EncoderPort.Usb2: return "USB 2";
+					case EncoderPort.None: return "None";
+					case EncoderPort.USB1: return "USB 1";
+					case EncoderPort.USB2: return "USB 2";
 					case EncoderPort.Serial1: return "Serial 1";
 					case EncoderPort.Serial2: return "Serial 2";
 					case EncoderPort.Ethernet1: return "Ethernet 1";
@@ -646,7 +646,7 @@ namespace LANRAVEL.App.Pages
 		{
 			get
 			{
-				if (Device.Mode != DeviceMode.EncoderApplication) return "";
+				if (Device.Mode != DeviceMode.App) return "";
 				switch (Device.CurrentField2Mode)
 				{
 					case CurrentFieldMode.None: return "None";
@@ -655,8 +655,8 @@ namespace LANRAVEL.App.Pages
 					case CurrentFieldMode.Null: return "Null";
 					case CurrentFieldMode.Ready: return "Ready";
 					case CurrentFieldMode.Insert: return "Insert";
-					case CurrentFieldMode.Received: return "Newswire2";
-					case CurrentFieldMode.Decoded: return "Newswire3";
+					case CurrentFieldMode.Newswire2: return "Newswire2";
+					case CurrentFieldMode.Newswire3: return "Newswire3";
 					case CurrentFieldMode.Bridge: return "Bridge";
 					case CurrentFieldMode.Test: return "Test";
 					case CurrentFieldMode.RemoteBypass: return "Remote bypass";
@@ -669,12 +669,12 @@ namespace LANRAVEL.App.Pages
 		{
 			get
 			{
-				if (Device.Mode != DeviceMode.EncoderApplication) return "";
+				if (Device.Mode != DeviceMode.App) return "";
 				switch (Device.CurrentField2Port)
 				{
-					case EncoderPort.Invalid: return "None";
-					case EncoderPort.Usb1: return "USB 1";
-					case EncoderPort.Usb2: return "USB 2";
+					case EncoderPort.None: return "None";
+					case EncoderPort.USB1: return "USB 1";
+					case EncoderPort.USB2: return "USB 2";
 					case EncoderPort.Serial1: return "Serial 1";
 					case EncoderPort.Serial2: return "Serial 2";
 					case EncoderPort.Ethernet1: return "Ethernet 1";

@@ -3,5 +3,6 @@ namespace LANRAVEL.Core
     public enum OtherFieldMode : byte {
         Reencode,
         Null,
+        Duplicate,
     }
 }

@@ -20,8 +20,8 @@ namespace LANRAVEL.App.Pages
             return Mode switch
             {
                 (byte)EncoderMode.Passthrough => "Passthrough",
-                (byte)EncoderMode.ReEncoding => "Re-encode",
-                (byte)EncoderMode.Block => "Null(Block)",
+                (byte)EncoderMode.Reencode => "Re-encode",
+                (byte)EncoderMode.Null => "Null(Block)",
                 (byte)EncoderMode.Ready => "Ready",
                 (byte)EncoderMode.Insert => "Insert",
                 (byte)EncoderMode.Newswire2 => "Newswire 2",

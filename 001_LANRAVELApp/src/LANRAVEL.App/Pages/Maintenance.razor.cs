@@ -10,6 +10,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.IO;
 using LANRAVEL.App.Shared;
+using Color = MudBlazor.Color;
 
 namespace LANRAVEL.App.Pages;
 
@@ -21,7 +22,7 @@ public class Maintenance : ComponentBase, IDisposable
     Device Device { get; set; }
     bool Busy
     {
-        get => _busy || (Device.Mode >= DeviceMode.FirmwareUpdate && Device.Mode <= DeviceMode.JumpToApp);
+        get => _busy || (Device.Mode >= DeviceMode.UpdatingApp && Device.Mode <= DeviceMode.FinalizingUpdate);
         set
         {
             _busy = value;
@@ -41,12 +42,12 @@ public class Maintenance : ComponentBase, IDisposable
 
     string UpdateString => Device.Mode switch
     {
-        DeviceMode.FirmwareUpdate => $"Updating app, {P(Device.UpdateProgress.AppDownloaded, Device.UpdateProgress.AppLength)}",
-        DeviceMode.FPGAFirmwareUpdate =>
+        DeviceMode.UpdatingApp => $"Updating app, {P(Device.UpdateProgress.AppDownloaded, Device.UpdateProgress.AppLength)}",
+        DeviceMode.UpdatingFpga =>
             Device.UpdateProgress.FpgaDownloaded != 0
             ? $"Updating FPGA, {P(Device.UpdateProgress.FpgaDownloaded, Device.UpdateProgress.FpgaLength)}"
             : "Erasing FPGA Please Wait",
-        DeviceMode.JumpToApp => "Update complete; rebooting into app",
+        DeviceMode.FinalizingUpdate => "Update complete; rebooting into app",
         _ => Device.UpdateProgress.AppLength == 0 && Device.UpdateProgress.FpgaLength == 0
             ? "Receiving update…"
             : "Entering bootloader…"
@@ -109,7 +110,7 @@ public class Maintenance : ComponentBase, IDisposable
                 item.AddAttribute(40, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, ApplyUpdate));
                 item.AddAttribute(41, "Disabled", Busy || updateFile is null);
                 item.AddAttribute(42, "ChildContent", (RenderFragment)(button =>
-                    button.AddContent(43, Device.Mode >= DeviceMode.FirmwareUpdate && Device.Mode <= DeviceMode.JumpToApp
+                    button.AddContent(43, Device.Mode >= DeviceMode.UpdatingApp && Device.Mode <= DeviceMode.FinalizingUpdate
                         ? "Applying update"
                         : "Apply update")));
                 item.CloseComponent();
@@ -120,12 +121,12 @@ public class Maintenance : ComponentBase, IDisposable
             grid.AddAttribute(45, "xs", 12);
             grid.AddAttribute(46, "ChildContent", (RenderFragment)(item =>
             {
-                if (Device.Mode >= DeviceMode.FirmwareUpdate && Device.Mode <= DeviceMode.JumpToApp)
+                if (Device.Mode >= DeviceMode.UpdatingApp && Device.Mode <= DeviceMode.FinalizingUpdate)
                 {
                     item.OpenComponent<MudProgressLinear>(47);
                     item.AddAttribute(48, "Color", Color.Primary);
                     item.AddAttribute(49, "Value", (double)Device.UpdateProgress.OverallProgress);
-                    item.AddAttribute(50, "Indeterminate", Device.Mode == DeviceMode.JumpToApp);
+                    item.AddAttribute(50, "Indeterminate", Device.Mode == DeviceMode.FinalizingUpdate);
                     item.AddAttribute(51, "Max", 1d);
                     item.CloseComponent();
 

@@ -47,7 +47,7 @@ public class PortSettings : ComponentBase, IDisposable
                                                                                                         __value => Device.Serial1Buad = __value, Device.Serial1Buad)), 17, (global::Microsoft.AspNetCore.Components.RenderFragment)((__builder4) => {
                     global::__Blazor.LANRAVEL.App.Pages.PortSettings.TypeInference.CreateMudSelectItem_1(__builder4, 18, 19, 
 #line 57 "Pages/PortSettings.razor"
-                                 BaudRate.Baud1200
+                                 BaudRate._1200
 
 #line default
 #line hidden
@@ -58,7 +58,7 @@ public class PortSettings : ComponentBase, IDisposable
                     __builder4.AddMarkupContent(22, "\r\n                ");
                     global::__Blazor.LANRAVEL.App.Pages.PortSettings.TypeInference.CreateMudSelectItem_2(__builder4, 23, 24, 
 #line 58 "Pages/PortSettings.razor"
-                                 BaudRate.Baud2400
+                                 BaudRate._2400
 
 #line default
 #line hidden
@@ -69,7 +69,7 @@ public class PortSettings : ComponentBase, IDisposable
                     __builder4.AddMarkupContent(27, "\r\n                ");
                     global::__Blazor.LANRAVEL.App.Pages.PortSettings.TypeInference.CreateMudSelectItem_3(__builder4, 28, 29, 
 #line 59 "Pages/PortSettings.razor"
-                                 BaudRate.Baud4800
+                                 BaudRate._4800
 
 #line default
 #line hidden
@@ -80,7 +80,7 @@ public class PortSettings : ComponentBase, IDisposable
                     __builder4.AddMarkupContent(32, "\r\n                ");
                     global::__Blazor.LANRAVEL.App.Pages.PortSettings.TypeInference.CreateMudSelectItem_4(__builder4, 33, 34, 
 #line 60 "Pages/PortSettings.razor"
-                                 BaudRate.Baud9600
+                                 BaudRate._9600
 
 #line default
 #line hidden
@@ -125,7 +125,7 @@ public class PortSettings : ComponentBase, IDisposable
                                                                                                         __value => Device.Serial2Buad = __value, Device.Serial2Buad)), 52, (global::Microsoft.AspNetCore.Components.RenderFragment)((__builder4) => {
                     global::__Blazor.LANRAVEL.App.Pages.PortSettings.TypeInference.CreateMudSelectItem_6(__builder4, 53, 54, 
 #line 78 "Pages/PortSettings.razor"
-                                 BaudRate.Baud1200
+                                 BaudRate._1200
 
 #line default
 #line hidden
@@ -136,7 +136,7 @@ public class PortSettings : ComponentBase, IDisposable
                     __builder4.AddMarkupContent(57, "\r\n                ");
                     global::__Blazor.LANRAVEL.App.Pages.PortSettings.TypeInference.CreateMudSelectItem_7(__builder4, 58, 59, 
 #line 79 "Pages/PortSettings.razor"
-                                 BaudRate.Baud2400
+                                 BaudRate._2400
 
 #line default
 #line hidden
@@ -147,7 +147,7 @@ public class PortSettings : ComponentBase, IDisposable
                     __builder4.AddMarkupContent(62, "\r\n                ");
                     global::__Blazor.LANRAVEL.App.Pages.PortSettings.TypeInference.CreateMudSelectItem_8(__builder4, 63, 64, 
 #line 80 "Pages/PortSettings.razor"
-                                 BaudRate.Baud4800
+                                 BaudRate._4800
 
 #line default
 #line hidden
@@ -158,7 +158,7 @@ public class PortSettings : ComponentBase, IDisposable
                     __builder4.AddMarkupContent(67, "\r\n                ");
                     global::__Blazor.LANRAVEL.App.Pages.PortSettings.TypeInference.CreateMudSelectItem_9(__builder4, 68, 69, 
 #line 81 "Pages/PortSettings.razor"
-                                 BaudRate.Baud9600
+                                 BaudRate._9600
 
 #line default
 #line hidden
@@ -187,7 +187,7 @@ public class PortSettings : ComponentBase, IDisposable
                 __builder3.OpenElement(78, "div");
                 __builder3.AddAttribute(79, "class", 
 #line 87 "Pages/PortSettings.razor"
-                       Device.Ser2Ser == LANRAVEL.Core.S2S.None && (Device.ER2Mode != LANRAVEL.Core.ERmode.Disable && Device.ER2Port != LANRAVEL.Core.ERport.Both || Device.ER2Mode == LANRAVEL.Core.ERmode.Disable) ? "d-none" : "prop-title-d"
+                       Device.Ser2Ser == LANRAVEL.Core.S2S.Disabled && (Device.ER2Mode != LANRAVEL.Core.ERmode.None && Device.ER2Port != LANRAVEL.Core.ERport.Both || Device.ER2Mode == LANRAVEL.Core.ERmode.None) ? "d-none" : "prop-title-d"
 
 #line default
 #line hidden
@@ -205,7 +205,7 @@ public class PortSettings : ComponentBase, IDisposable
 #line hidden
                 , 86, "Mode", 87, 
 #line 92 "Pages/PortSettings.razor"
-                             Device.Ser2Ser == LANRAVEL.Core.S2S.Output || Device.ER2Mode != LANRAVEL.Core.ERmode.Disable && Device.ER2Port == LANRAVEL.Core.ERport.Both ? "d-none" : "mr-4"
+                             Device.Ser2Ser == LANRAVEL.Core.S2S.Enabled || Device.ER2Mode != LANRAVEL.Core.ERmode.None && Device.ER2Port == LANRAVEL.Core.ERport.Both ? "d-none" : "mr-4"
 
 #line default
 #line hidden
@@ -220,7 +220,7 @@ public class PortSettings : ComponentBase, IDisposable
                                                                                                   __value => Device.ER1Mode = __value, Device.ER1Mode)), 91, (global::Microsoft.AspNetCore.Components.RenderFragment)((__builder4) => {
                     global::__Blazor.LANRAVEL.App.Pages.PortSettings.TypeInference.CreateMudSelectItem_11(__builder4, 92, 93, 
 #line 100 "Pages/PortSettings.razor"
-                                 ERmode.Disable
+                                 ERmode.None
 
 #line default
 #line hidden
@@ -231,7 +231,7 @@ public class PortSettings : ComponentBase, IDisposable
                     __builder4.AddMarkupContent(96, "\r\n                ");
                     global::__Blazor.LANRAVEL.App.Pages.PortSettings.TypeInference.CreateMudSelectItem_12(__builder4, 97, 98, 
 #line 101 "Pages/PortSettings.razor"
-                                 ERmode.Resend
+                                 ERmode.Rs
 
 #line default
 #line hidden
@@ -242,7 +242,7 @@ public class PortSettings : ComponentBase, IDisposable
                     __builder4.AddMarkupContent(101, "\r\n                ");
                     global::__Blazor.LANRAVEL.App.Pages.PortSettings.TypeInference.CreateMudSelectItem_13(__builder4, 102, 103, 
 #line 102 "Pages/PortSettings.razor"
-                                 ERmode.Redirect
+                                 ERmode.Rd
 
 #line default
 #line hidden
@@ -259,7 +259,7 @@ public class PortSettings : ComponentBase, IDisposable
 
 #line default
 #line hidden
-                , 109, "Port(s)", 110, Device.ER1Mode == ERmode.Disable ? "d-none" : "mr-4", 111, "width:10em", 112, 
+                , 109, "Port(s)", 110, Device.ER1Mode == ERmode.None ? "d-none" : "mr-4", 111, "width:10em", 112, 
 #line 109 "Pages/PortSettings.razor"
                                                       Device.ER1Port
 
@@ -268,14 +268,14 @@ public class PortSettings : ComponentBase, IDisposable
                 , 113, global::Microsoft.AspNetCore.Components.EventCallback.Factory.Create<global::LANRAVEL.Core.ERport>(this, global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.CreateInferredEventCallback(this, 
 #line 109 "Pages/PortSettings.razor"
                                                                                                                 __value => Device.ER1Port = __value, Device.ER1Port)), 114, (global::Microsoft.AspNetCore.Components.RenderFragment)((__builder4) => {
-                    global::__Blazor.LANRAVEL.App.Pages.PortSettings.TypeInference.CreateMudSelectItem_15(__builder4, 115, 116, LANRAVEL.Core.ERport.Serial1, 117, (global::Microsoft.AspNetCore.Components.RenderFragment)((__builder5) => {
+                    global::__Blazor.LANRAVEL.App.Pages.PortSettings.TypeInference.CreateMudSelectItem_15(__builder4, 115, 116, LANRAVEL.Core.ERport.S1, 117, (global::Microsoft.AspNetCore.Components.RenderFragment)((__builder5) => {
                         __builder5.AddContent(118, "Serial 1");
                     }
                     ));
                     __builder4.AddMarkupContent(119, "\r\n                 ");
                     global::__Blazor.LANRAVEL.App.Pages.PortSettings.TypeInference.CreateMudSelectItem_16(__builder4, 120, 121, 
 #line 113 "Pages/PortSettings.razor"
-                                 LANRAVEL.Core.ERport.Serial2
+                                 LANRAVEL.Core.ERport.S2
 
 #line default
 #line hidden
@@ -382,7 +382,7 @@ public class PortSettings : ComponentBase, IDisposable
                 __builder3.OpenElement(165, "div");
                 __builder3.AddAttribute(166, "class", 
 #line 142 "Pages/PortSettings.razor"
-                        Device.E2Mode == EthMode.Data && Device.Ser2Ser == LANRAVEL.Core.S2S.None && (Device.ER1Mode != LANRAVEL.Core.ERmode.Disable && Device.ER1Port != LANRAVEL.Core.ERport.Both || Device.ER1Mode == LANRAVEL.Core.ERmode.Disable) ? "d-none" : "prop-title-d"
+                        Device.E2Mode == EthMode.Data && Device.Ser2Ser == LANRAVEL.Core.S2S.Disabled && (Device.ER1Mode != LANRAVEL.Core.ERmode.None && Device.ER1Port != LANRAVEL.Core.ERport.Both || Device.ER1Mode == LANRAVEL.Core.ERmode.None) ? "d-none" : "prop-title-d"
 
 #line default
 #line hidden
@@ -400,7 +400,7 @@ public class PortSettings : ComponentBase, IDisposable
 #line hidden
                 , 173, "Mode", 174, 
 #line 147 "Pages/PortSettings.razor"
-                             Device.E2Mode != LANRAVEL.Core.EthMode.Data || Device.Ser2Ser == LANRAVEL.Core.S2S.Output || Device.ER1Mode != LANRAVEL.Core.ERmode.Disable && Device.ER1Port == LANRAVEL.Core.ERport.Both ? "d-none" : "mr-4"
+                             Device.E2Mode != LANRAVEL.Core.EthMode.Data || Device.Ser2Ser == LANRAVEL.Core.S2S.Enabled || Device.ER1Mode != LANRAVEL.Core.ERmode.None && Device.ER1Port == LANRAVEL.Core.ERport.Both ? "d-none" : "mr-4"
 
 #line default
 #line hidden
@@ -415,7 +415,7 @@ public class PortSettings : ComponentBase, IDisposable
                                                                                                   __value => Device.ER2Mode = __value, Device.ER2Mode)), 178, (global::Microsoft.AspNetCore.Components.RenderFragment)((__builder4) => {
                     global::__Blazor.LANRAVEL.App.Pages.PortSettings.TypeInference.CreateMudSelectItem_23(__builder4, 179, 180, 
 #line 155 "Pages/PortSettings.razor"
-                                 ERmode.Disable
+                                 ERmode.None
 
 #line default
 #line hidden
@@ -426,7 +426,7 @@ public class PortSettings : ComponentBase, IDisposable
                     __builder4.AddMarkupContent(183, "\r\n                ");
                     global::__Blazor.LANRAVEL.App.Pages.PortSettings.TypeInference.CreateMudSelectItem_24(__builder4, 184, 185, 
 #line 156 "Pages/PortSettings.razor"
-                                 ERmode.Resend
+                                 ERmode.Rs
 
 #line default
 #line hidden
@@ -437,7 +437,7 @@ public class PortSettings : ComponentBase, IDisposable
                     __builder4.AddMarkupContent(188, "\r\n                ");
                     global::__Blazor.LANRAVEL.App.Pages.PortSettings.TypeInference.CreateMudSelectItem_25(__builder4, 189, 190, 
 #line 157 "Pages/PortSettings.razor"
-                                 ERmode.Redirect
+                                 ERmode.Rd
 
 #line default
 #line hidden
@@ -454,7 +454,7 @@ public class PortSettings : ComponentBase, IDisposable
 
 #line default
 #line hidden
-                , 196, "Port(s)", 197, Device.ER2Mode == ERmode.Disable ? "d-none" : "mr-4", 198, "width:10em", 199, 
+                , 196, "Port(s)", 197, Device.ER2Mode == ERmode.None ? "d-none" : "mr-4", 198, "width:10em", 199, 
 #line 164 "Pages/PortSettings.razor"
                                                       Device.ER2Port
 
@@ -463,14 +463,14 @@ public class PortSettings : ComponentBase, IDisposable
                 , 200, global::Microsoft.AspNetCore.Components.EventCallback.Factory.Create<global::LANRAVEL.Core.ERport>(this, global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.CreateInferredEventCallback(this, 
 #line 164 "Pages/PortSettings.razor"
                                                                                                                 __value => Device.ER2Port = __value, Device.ER2Port)), 201, (global::Microsoft.AspNetCore.Components.RenderFragment)((__builder4) => {
-                    global::__Blazor.LANRAVEL.App.Pages.PortSettings.TypeInference.CreateMudSelectItem_27(__builder4, 202, 203, LANRAVEL.Core.ERport.Serial1, 204, (global::Microsoft.AspNetCore.Components.RenderFragment)((__builder5) => {
+                    global::__Blazor.LANRAVEL.App.Pages.PortSettings.TypeInference.CreateMudSelectItem_27(__builder4, 202, 203, LANRAVEL.Core.ERport.S1, 204, (global::Microsoft.AspNetCore.Components.RenderFragment)((__builder5) => {
                         __builder5.AddContent(205, "Serial 1");
                     }
                     ));
                     __builder4.AddMarkupContent(206, "\r\n                ");
                     global::__Blazor.LANRAVEL.App.Pages.PortSettings.TypeInference.CreateMudSelectItem_28(__builder4, 207, 208, 
 #line 168 "Pages/PortSettings.razor"
-                                 LANRAVEL.Core.ERport.Serial2
+                                 LANRAVEL.Core.ERport.S2
 
 #line default
 #line hidden
@@ -510,7 +510,7 @@ public class PortSettings : ComponentBase, IDisposable
                 __builder3.OpenElement(222, "div");
                 __builder3.AddAttribute(223, "class", 
 #line 177 "Pages/PortSettings.razor"
-                       Device.ER1Mode == ERmode.Disable && Device.ER2Mode == ERmode.Disable ? "d-none" : "prop-title-d"
+                       Device.ER1Mode == ERmode.None && Device.ER2Mode == ERmode.None ? "d-none" : "prop-title-d"
 
 #line default
 #line hidden
@@ -528,7 +528,7 @@ public class PortSettings : ComponentBase, IDisposable
 #line hidden
                 , 230, "Mode", 231, 
 #line 182 "Pages/PortSettings.razor"
-                             Device.ER2Mode != LANRAVEL.Core.ERmode.Disable || Device.ER1Mode != LANRAVEL.Core.ERmode.Disable ? "d-none" : "mr-4"
+                             Device.ER2Mode != LANRAVEL.Core.ERmode.None || Device.ER1Mode != LANRAVEL.Core.ERmode.None ? "d-none" : "mr-4"
 
 #line default
 #line hidden

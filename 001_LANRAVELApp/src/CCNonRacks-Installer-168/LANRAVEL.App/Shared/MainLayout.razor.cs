@@ -28,7 +28,7 @@ namespace LANRAVEL.App.Shared
 
         private MudTheme theme = new()
         {
-            Palette = new()
+            PaletteLight = new()
             {
                 DrawerBackground = "#3a0647",
                 DrawerText = "#ffffff",
@@ -37,7 +37,7 @@ namespace LANRAVEL.App.Shared
         };
 
         private Device Device => Program.DeviceManager.GetDeviceBySerialNumber(id);
-        private bool NotInApp => Device.Mode != DeviceMode.InApp;
+        private bool NotInApp => Device.Mode != DeviceMode.App;
 
         public bool MustBeInApp
         {
@@ -58,11 +58,11 @@ namespace LANRAVEL.App.Shared
         /// </summary>
         private string SearchText => Device.Mode switch
         {
-            DeviceMode.Searching => "Searching for device",
-            DeviceMode.Rebooting => "Device is entering the bootloader",
+            DeviceMode.Disconnected => "Searching for device",
+            DeviceMode.ConnectingToBootloader => "Device is entering the bootloader",
             DeviceMode.Bootloader => "Device is in the bootloader",
-            DeviceMode.Updating or DeviceMode.EnteringBootloader => "Device is applying a firmware update",
-            DeviceMode.Initializing => "Device is starting up",
+            DeviceMode.UpdatingApp or DeviceMode.UpdatingFpga or DeviceMode.FinalizingUpdate => "Device is applying a firmware update",
+            DeviceMode.ConnectingToApp => "Device is starting up",
             _ => $"? {Device.Mode}",
         };
 
