@@ -45,6 +45,9 @@ public sealed class Encoder : IDisposable
     public int FpgaResets { get; private set; }
     public Dictionary<uint, MemoryStream> Images { get; } = new();
 
+    // A noisy line flips a bit of each line the bootloader receives, as interference on the cable would.
+    public bool NoisyLine { get; set; }
+
     public event Action<string> Logged;
 
     // Field ports None, GPI 4 port None; the rest zero.
@@ -257,6 +260,8 @@ public sealed class Encoder : IDisposable
     {
         if (octet is (byte)'\r' or (byte)'\n')
         {
+            if (line.Length > 0 && NoisyLine)
+                line[^1] = (char)(line[^1] ^ 1);
             if (line.Length > 0)
                 Answer(port, Line(line.ToString()));
             line.Clear();
