@@ -1,4 +1,3 @@
-using Ninject;
 using Lanravel.Core.Workers;
 using Plugin.App.Processors;
 using Plugin.Sdk.Interfaces;
@@ -7,7 +6,6 @@ using Resto.Front.Api.Data.Orders;
 using Resto.Front.Api.Extensions;
 using Resto.Front.Api.OperationContexts;
 using Resto.Front.Api.UI;
-using Plugin.Sdk.Workers;
 using Resto.Front.Api.Data.Organization;
 
 
@@ -31,8 +29,8 @@ namespace Lanravel.Core.Interfaces
 		void PayAction(decimal sum, IOrder order);
 		int? GetLanravelClientIdFromScan(string scannedValue);
 
-		void NavigatingOnPaymentScreenAction((IOrder, IPointOfSale, IOperationService, IViewManager, INavigatingToPaymentScreenOperationContext) tuple);
+		void NavigatingOnPaymentScreenAction((IOrder order, IPointOfSale pointOfSale, IOperationService operationService, IViewManager viewManager, INavigatingToPaymentScreenOperationContext _) tuple);
 		void RefundAction(IOrder order);
-		bool OnIikoBarcodeScanned((string, IOrder, IOperationService, IViewManager) tuple);
+		bool OnIikoBarcodeScanned((string scannedValue, IOrder order, IOperationService operationService, IViewManager viewManager) tuple);
 	}
 }

@@ -7,6 +7,6 @@ namespace Lanravel.Core.Interfaces
 	{
 		void CheckRegistration();
 
-		(string, string) TryRegister(LanravelConfig config, Guid terminalGroupId);
+		(string ApiKey, string StoreId) TryRegister(LanravelConfig config, Guid terminalGroupId);
 	}
 }
