@@ -68,7 +68,7 @@ public sealed class Host : IOperationService, INotificationService, IViewManager
     private static decimal Number(string text) => decimal.Parse(text, CultureInfo.InvariantCulture);
 
     // One command a line: order | add NAME PRICE [QTY] | modifier NAME PRICE | compound NAME PRICE NAME PRICE |
-    // service NAME PRICE | scan BARCODE | button CAPTION | payscreen | orderscreen | bonus SUM | pay | close |
+    // service NAME PRICE | scan BARCODE | button CAPTION | payscreen | orderscreen | bonus SUM (0 removes) | pay | close |
     // storno | return | wait SECONDS | show | quit
     public bool Run(string line)
     {
@@ -113,7 +113,8 @@ public sealed class Host : IOperationService, INotificationService, IViewManager
                     break;
                 case "bonus":
                     Current.PaymentList.RemoveAll(p => p.Type == Bonuses);
-                    Current.PaymentList.Add(new Payment(Bonuses, Number(words[1]), Guid.NewGuid().ToString()));
+                    if (Number(words[1]) > 0)
+                        Current.PaymentList.Add(new Payment(Bonuses, Number(words[1]), Guid.NewGuid().ToString()));
                     break;
                 case "pay":
                     Pay();
