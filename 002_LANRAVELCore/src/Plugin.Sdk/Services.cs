@@ -80,7 +80,10 @@ namespace Plugin.Sdk.Services
             options ??= DefaultExternalDataCacheOptions ?? new ExternalDataCacheOptions();
             _operationService.AddOrderExternalData(key, value, options.IsPublic, order, _credentials);
             if (options.CacheType != CacheType.Connectors)
+            {
+                _appCache.Remove(CacheKey(key, order));
                 return;
+            }
             var expiration = options.ExpirationOptions;
             var entry = new MemoryCacheEntryOptions();
             if (expiration?.UseSlidingExpiration == true)
