@@ -112,7 +112,7 @@ public sealed class Host : IOperationService, INotificationService, IViewManager
                     screenChanged.Raise(new OrderEditScreen(Current));
                     break;
                 case "bonus":
-                    Current.PaymentList.RemoveAll(p => p.Type == Bonuses);
+                    Current.PaymentList.RemoveAll(p => p.Type.Id == Bonuses.Id);
                     if (Number(words[1]) > 0)
                         Current.PaymentList.Add(new Payment(Bonuses, Number(words[1]), Guid.NewGuid().ToString()));
                     break;
@@ -131,7 +131,7 @@ public sealed class Host : IOperationService, INotificationService, IViewManager
                     output.WriteLine($"order {Current.Number} storned");
                     break;
                 case "return":
-                    foreach (var payment in Current.PaymentList.Where(p => p.Type == Bonuses))
+                    foreach (var payment in Current.PaymentList.Where(p => p.Type.Id == Bonuses.Id))
                         paymentSystems[BonusPaymentKey].ReturnPayment(payment.Sum, Current.Id, Bonuses.Id, Guid.NewGuid(), pointOfSale, cashier, new Printer(), this, new PaymentDataContext(payment.CustomData));
                     output.WriteLine($"payments of order {Current.Number} returned");
                     break;
@@ -158,7 +158,7 @@ public sealed class Host : IOperationService, INotificationService, IViewManager
     // Bonus payments go through the registered payment processor; cash pays the rest.
     private void Pay()
     {
-        foreach (var payment in Current.PaymentList.Where(p => p.Type == Bonuses).ToList())
+        foreach (var payment in Current.PaymentList.Where(p => p.Type.Id == Bonuses.Id).ToList())
             paymentSystems[BonusPaymentKey].Pay(payment.Sum, Current, payment, Guid.NewGuid(), pointOfSale, cashier, this, new Printer(), this, new PaymentDataContext(payment.CustomData));
         var rest = Current.Total - Current.PaymentList.Sum(p => p.Sum);
         if (rest > 0)
