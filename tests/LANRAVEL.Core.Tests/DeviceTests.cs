@@ -1,7 +1,12 @@
 using System;
+using System.Collections.Generic;
+using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using LANRAVEL.Core;
+using Serilog;
+using Serilog.Core;
+using Serilog.Events;
 using Xunit;
 using static LANRAVEL.Core.Tests.EncoderFixture;
 
@@ -105,6 +110,36 @@ namespace LANRAVEL.Core.Tests
             await Until(() => Device.Mode == DeviceMode.Disconnected);
             fixture.PlugIn();
             await InApp();
+        }
+
+        [Fact]
+        public async Task DisposedDeviceStopsPollingForItsVersion()
+        {
+            var events = new List<LogEvent>();
+            var previous = Log.Logger;
+            Log.Logger = new LoggerConfiguration().MinimumLevel.Debug().WriteTo.Sink(new Collector(events)).CreateLogger();
+            try
+            {
+                var device = new Device(0x7E57, DeviceExistence.Fictitious);
+                await Task.Delay(200); // the poll worker is running
+                device.Dispose();
+                await Task.Delay(3500);
+            }
+            finally
+            {
+                Log.Logger = previous;
+            }
+            lock (events)
+                Assert.True(events.Count(e => e.MessageTemplate.Text == "Exception in version poll worker" && e.Properties["Device"].ToString().Contains("Id: 32343")) <= 1);
+        }
+
+        private sealed class Collector(List<LogEvent> events) : ILogEventSink
+        {
+            public void Emit(LogEvent logEvent)
+            {
+                lock (events)
+                    events.Add(logEvent);
+            }
         }
     }
 }

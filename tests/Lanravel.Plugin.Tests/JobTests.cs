@@ -82,6 +82,19 @@ public class JobTests(PluginFixture fixture)
     }
 
     [Fact]
+    public void PayingIsRefusedWithoutTheCalculationOrWhenTheBalanceNoLongerCoversIt()
+    {
+        Assert.Contains("[refused] При переходе к экрану оплаты был пропущен запрос PreAuthorization",
+            fixture.Run("order", "add Суп 200", "scan 000000000123456", "payscreen", "orderscreen", "pay"));
+        Assert.False(fixture.Exchange.Transactions.ContainsKey(fixture.Host.Current.Id));
+
+        fixture.Exchange.Clients[111111] = new BonusExchangeServer.Client { Id = 111111, Balance = 50 };
+        fixture.Run("order", "add Суп 200", "scan 000000000111111", "payscreen");
+        fixture.Exchange.Clients[111111].Balance = 10;
+        Assert.Contains("[refused] Доступная сумма ОЕМ 10 рублей меньше указанной 50 рублей", fixture.Run("pay"));
+    }
+
+    [Fact]
     public void PayingIsRefusedWithoutAConnection()
     {
         fixture.Run("order", "add Суп 200", "scan 000000000123456", "payscreen");

@@ -1,3 +1,4 @@
+using System.Reflection;
 using IikoFrontHost;
 using LazyCache;
 using Lanravel.Client.Clients;
@@ -7,6 +8,7 @@ using Lanravel.Core.Extensions;
 using Lanravel.Core.Services;
 using Plugin.Sdk.Models;
 using Plugin.Sdk.Services;
+using Resto.Front.Api;
 using Resto.Front.Api.Exceptions;
 using RestSharp;
 using Serilog;
@@ -90,6 +92,24 @@ public class RulesTests
         host.Run("bonus 200");
         var refusal = Assert.Throws<PaymentActionFailedException>(() => Loyalty(client).PayAction(200, host.Current));
         Assert.Contains("меньше указанной 200", refusal.Message);
+    }
+
+    [Fact]
+    public void BonusPaymentRefusedByTheHostIsNotReportedAsAdded()
+    {
+        var operations = DispatchProxy.Create<IOperationService, RefusingSubmit>();
+        ((RefusingSubmit)(object)operations).Host = host;
+
+        Assert.Equal(0, new PaymentService(operations, host.GetDefaultCredentials(), Log.Logger).UpdateBonusPayment(host.Current, 100, operations));
+    }
+
+    // The host's operations, with every edit session refused as iikoFront refuses one it can't apply.
+    public class RefusingSubmit : DispatchProxy
+    {
+        public Host Host { get; set; }
+
+        protected override object Invoke(MethodInfo method, object[] args)
+            => method.Name == nameof(IOperationService.SubmitChanges) ? throw new InvalidOperationException("the order can't be changed") : method.Invoke(Host, args);
     }
 
     [Fact]

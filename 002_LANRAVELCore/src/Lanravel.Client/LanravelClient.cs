@@ -83,7 +83,7 @@ namespace Lanravel.Client.Extensions
         /// Биржа не ответила: истекло время ожидания или нет соединения.
         /// </summary>
         public static bool IsTimeout(this RestResponse response)
-            => response?.ResponseStatus is ResponseStatus.TimedOut or ResponseStatus.Error;
+            => response?.ResponseStatus is ResponseStatus.TimedOut or ResponseStatus.Error && response.StatusCode == 0;
     }
 }
 

@@ -212,6 +212,7 @@ public sealed class LoyaltyService : ILoyaltyService
             if (body == null)
             {
                 _logger.Error("При переходе к экрану оплаты был пропущен запрос PreAuthorization, нет возможности проверить скидку.");
+                throw new PaymentActionFailedException("При переходе к экрану оплаты был пропущен запрос PreAuthorization, нет возможности проверить скидку.");
             }
 
 
@@ -226,7 +227,7 @@ public sealed class LoyaltyService : ILoyaltyService
 
             if (!response.IsSuccessStatusCode)
             {
-                if (sum <= response.Data.BonusTotal)
+                if (sum > response.Data?.BonusTotal)
                 {
                     throw new PaymentActionFailedException(
                         $"Доступная сумма ОЕМ {response.Data.BonusTotal} рублей меньше указанной {sum} рублей, необходимо указать допустимое значение.");

@@ -115,6 +115,7 @@ public sealed class PaymentService : Interfaces.IPaymentService
                     catch (InvalidOperationException e)
                     {
                         _logger.Information("A bonus type has not been added to the order: {ErMsg}", e.Message);
+                        throw;
                     }
                 });
 

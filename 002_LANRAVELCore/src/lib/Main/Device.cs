@@ -50,7 +50,7 @@ namespace LANRAVEL.Core
             Task.Run(async () =>
             {
                 var cancellationToken = managementPortCTS.Token;
-                while (true)
+                while (!cancellationToken.IsCancellationRequested)
                 {
                     try
                     {

@@ -102,7 +102,7 @@ namespace LANRAVEL.Core
 		// We need to cache information about removed serial ports and
 		// not use the DeviceWatcher .ParentDeviceId to be able to
 		// rebuild the serial number from ports that are removed
-		private readonly System.Collections.Generic.Dictionary<string, PortInfo> portInfos = new();
+		private readonly System.Collections.Concurrent.ConcurrentDictionary<string, PortInfo> portInfos = new();
 
 		private async void Watcher_Added(DeviceWatcher sender, DeviceInformation args)
 		{
@@ -172,7 +172,7 @@ namespace LANRAVEL.Core
 			if (oldExistence < DeviceExistence.Real && existence == DeviceExistence.Real)
 			{
 				Log.Debug(@"Device {Device} added to device list", device.Id);
-				(Items as ObservableCollection<Device>).Add(device);
+				lock (Items) (Items as ObservableCollection<Device>).Add(device);
 			}
 
 			// Typically this is the first port we'll see, so get some information from the port
@@ -290,7 +290,7 @@ namespace LANRAVEL.Core
 			if (oldExistence < DeviceExistence.Real && existence == DeviceExistence.Real)
 			{
 				Log.Debug(@"Device {Device} added to device list", device.Id);
-				(Items as ObservableCollection<Device>).Add(device);
+				lock (Items) (Items as ObservableCollection<Device>).Add(device);
 			}
 
 			// Do whatever else needs to happen
