@@ -33,7 +33,7 @@ namespace LANRAVEL.Core.Tests
             Assert.Equal(EncoderPort.None, Device.Field1Port);
             Assert.Equal(20, Device.UnitIP4);
             Assert.Equal("1.3.0", Device.BootloaderVersion);
-            Assert.True(Device.VideoLocked);
+            await Until(() => Device.VideoLocked); // the first annunciators come half a second after the port opens
         }
 
         [Fact]
