@@ -837,14 +837,14 @@ namespace LANRAVEL.Core
         }
 
         [NotifyOnDefaultsChanged(8)]
-        public BaudRate Serial1Buad
+        public BaudRate Serial1Baud
         {
             get => (BaudRate)Defaults[8];
             set => Defaults[8] = (byte)value;
         }
 
         [NotifyOnDefaultsChanged(9)]
-        public BaudRate Serial2Buad
+        public BaudRate Serial2Baud
         {
             get => (BaudRate)Defaults[9];
             set => Defaults[9] = (byte)value;
@@ -1849,7 +1849,7 @@ namespace LANRAVEL.Core
             set => Networking[19] = value ? (byte)0 : (byte)1;
         }
 
-        public async Task AquireNetworkAsync(CancellationToken cancellationToken)
+        public async Task AcquireNetworkAsync(CancellationToken cancellationToken)
         {
             var signal = new TaskCompletionSource();
             using var registration = cancellationToken.Register(() => signal.TrySetCanceled(cancellationToken));

@@ -23,18 +23,18 @@ namespace LANRAVEL.Core
             mutex.EnterUpgradeableReadLock();
             try
             {
-                if (realDevices.TryGetValue(serial, out var device1))
-                    return device1;
+                if (realDevices.TryGetValue(serial, out var realDevice))
+                    return realDevice;
                 if (fictitiousDevices.TryGetValue(serial, out var deviceRef))
                 {
-                    if (deviceRef.TryGetTarget(out var device2))
-                        return device2;
+                    if (deviceRef.TryGetTarget(out var fictitiousDevice))
+                        return fictitiousDevice;
                     mutex.EnterWriteLock();
                     try
                     {
-                        device2 = new Device(serial, DeviceExistence.Fictitious);
-                        deviceRef.SetTarget(device2);
-                        return device2;
+                        fictitiousDevice = new Device(serial, DeviceExistence.Fictitious);
+                        deviceRef.SetTarget(fictitiousDevice);
+                        return fictitiousDevice;
                     }
                     finally
                     {
@@ -65,20 +65,20 @@ namespace LANRAVEL.Core
             mutex.EnterWriteLock();
             try
             {
-                if (fictitiousDevices.Remove(serial, out var rd)
-                    && rd.TryGetTarget(out var device1)
+                if (fictitiousDevices.Remove(serial, out var deviceRef)
+                    && deviceRef.TryGetTarget(out var fictitiousDevice)
                 )
                 {
-                    device1.Promote(newExistence);
+                    fictitiousDevice.Promote(newExistence);
                     existed = DeviceExistence.Fictitious;
-                    realDevices.Add(serial, device1);
-                    return device1;
+                    realDevices.Add(serial, fictitiousDevice);
+                    return fictitiousDevice;
                 }
-                if (realDevices.TryGetValue(serial, out var device2))
+                if (realDevices.TryGetValue(serial, out var realDevice))
                 {
-                    existed = device2.Existence;
-                    device2.Promote(newExistence);
-                    return device2;
+                    existed = realDevice.Existence;
+                    realDevice.Promote(newExistence);
+                    return realDevice;
                 }
                 existed = DeviceExistence.Fictitious;
                 var device = new Device(serial, newExistence);

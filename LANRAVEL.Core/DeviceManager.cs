@@ -125,7 +125,7 @@ namespace LANRAVEL.Core
 			return port;
 		}
 
-		private PortInfo GetPortInfoAsync(DeviceInformationUpdate deviceInformationUpdate)
+		private PortInfo GetPortInfo(DeviceInformationUpdate deviceInformationUpdate)
 		{
 			if (!portInfos.TryGetValue(deviceInformationUpdate.Id, out PortInfo port))
 			{
@@ -254,7 +254,7 @@ namespace LANRAVEL.Core
 		private async Task Watcher_UpdatedCore(DeviceInformationUpdate args)
 		{
 			// Get the data we need about this port
-			PortInfo port = GetPortInfoAsync(args);
+			PortInfo port = GetPortInfo(args);
 			if (port == null)
 			{
 				Log.Error(@"Watcher updated an unknown serial port {Id}; ignoring", args.Id);

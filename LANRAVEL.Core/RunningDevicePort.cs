@@ -40,7 +40,7 @@ namespace LANRAVEL.Core
 
         public Task ReceiveWorkerTask { get; }
 
-        public RunningDevicePort(SerialDevice device, ReceiveDelegate receiveDelegate, CancellationToken receiveCanellationToken)
+        public RunningDevicePort(SerialDevice device, ReceiveDelegate receiveDelegate, CancellationToken receiveCancellationToken)
         {
             this.device = device;
             deviceReader = new(device.InputStream)
@@ -49,7 +49,7 @@ namespace LANRAVEL.Core
             };
             deviceWriter = new(device.OutputStream);
 
-            ReceiveWorkerTask = ReceiveWorkerAsync(receiveDelegate, receiveCanellationToken);
+            ReceiveWorkerTask = ReceiveWorkerAsync(receiveDelegate, receiveCancellationToken);
         }
 
         public async Task ReceiveWorkerAsync(ReceiveDelegate receiveDelegate, CancellationToken cancellationToken)

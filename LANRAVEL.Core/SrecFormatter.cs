@@ -76,13 +76,13 @@ namespace LANRAVEL.Core
 
         public override string ToString()
         {
-            var ihq = this; // only way we can do SetLength()
+            var saved = this; // only way we can do SetLength()
 
             SetLength();
             AppendChecksum();
             var result = new string(Text);
 
-            this = ihq;
+            this = saved;
             return result;
         }
 

@@ -158,7 +158,7 @@ namespace LANRAVEL.App.Pages
 			builder.CloseElement();
 			builder.OpenElement(6, "tr");
 			AddIndicators(builder, 7,
-				(Ethernet2Icon, Etherent2Color, "Ethernet 2"),
+				(Ethernet2Icon, Ethernet2Color, "Ethernet 2"),
 				(Serial2Icon, Serial2Color, "Serial 2"),
 				(USB2Icon, USB2Color, $"USB2 ({Device.AppSerial2PortName})"));
 			builder.CloseElement();
@@ -506,7 +506,7 @@ namespace LANRAVEL.App.Pages
 				return Device.Ethernet2 ? MudBlazor.Icons.Material.Filled.Circle : MudBlazor.Icons.Material.TwoTone.Circle;
 			}
 		}
-		private MudBlazor.Color Etherent2Color { get => Device.Mode == DeviceMode.App ? (Device.Ethernet2 ? MudBlazor.Color.Success : MudBlazor.Color.Default) : MudBlazor.Color.Default; }
+		private MudBlazor.Color Ethernet2Color { get => Device.Mode == DeviceMode.App ? (Device.Ethernet2 ? MudBlazor.Color.Success : MudBlazor.Color.Default) : MudBlazor.Color.Default; }
 
 		private string AudioIcon
 		{

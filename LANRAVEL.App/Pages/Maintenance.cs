@@ -42,10 +42,10 @@ public class Maintenance : ComponentBase, IDisposable
 
     string UpdateString => Device.Mode switch
     {
-        DeviceMode.UpdatingApp => $"Updating app, {P(Device.UpdateProgress.AppDownloaded, Device.UpdateProgress.AppLength)}",
+        DeviceMode.UpdatingApp => $"Updating app, {ProgressText(Device.UpdateProgress.AppDownloaded, Device.UpdateProgress.AppLength)}",
         DeviceMode.UpdatingFpga =>
             Device.UpdateProgress.FpgaDownloaded != 0
-            ? $"Updating FPGA, {P(Device.UpdateProgress.FpgaDownloaded, Device.UpdateProgress.FpgaLength)}"
+            ? $"Updating FPGA, {ProgressText(Device.UpdateProgress.FpgaDownloaded, Device.UpdateProgress.FpgaLength)}"
             : "Erasing FPGA Please Wait",
         DeviceMode.FinalizingUpdate => "Update complete; rebooting into app",
         _ => Device.UpdateProgress.AppLength == 0 && Device.UpdateProgress.FpgaLength == 0
@@ -352,7 +352,7 @@ public class Maintenance : ComponentBase, IDisposable
 
     static uint KB(uint i) => (i + 512) / 1024;
 
-    static string P(uint progress, uint length) => $"{KB(progress)}/{KB(length)} KB";
+    static string ProgressText(uint progress, uint length) => $"{KB(progress)}/{KB(length)} KB";
 
     protected override void OnInitialized()
     {

@@ -104,7 +104,7 @@ namespace LANRAVEL.App.Pages {
 
             try {
                 using var cts = new CancellationTokenSource(1000);
-                await Device.AquireNetworkAsync(cts.Token);
+                await Device.AcquireNetworkAsync(cts.Token);
                 await Task.Delay(200);
                 Acquire = State.Succeeded;
             } catch (OperationCanceledException) {

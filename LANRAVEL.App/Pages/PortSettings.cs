@@ -38,13 +38,13 @@ public class PortSettings : ComponentBase, IDisposable
 #line hidden
                 , 12, "bps", 13, "mr-4", 14, "width:9em", 15, 
 #line 53 "Pages/PortSettings.razor"
-                                          Device.Serial1Buad
+                                          Device.Serial1Baud
 
 #line default
 #line hidden
                 , 16, global::Microsoft.AspNetCore.Components.EventCallback.Factory.Create<global::LANRAVEL.Core.BaudRate>(this, global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.CreateInferredEventCallback(this, 
 #line 53 "Pages/PortSettings.razor"
-                                                                                                        __value => Device.Serial1Buad = __value, Device.Serial1Buad)), 17, (global::Microsoft.AspNetCore.Components.RenderFragment)((__builder4) => {
+                                                                                                        __value => Device.Serial1Baud = __value, Device.Serial1Baud)), 17, (global::Microsoft.AspNetCore.Components.RenderFragment)((__builder4) => {
                     global::__Blazor.LANRAVEL.App.Pages.PortSettings.TypeInference.CreateMudSelectItem_1(__builder4, 18, 19, 
 #line 57 "Pages/PortSettings.razor"
                                  BaudRate._1200
@@ -116,13 +116,13 @@ public class PortSettings : ComponentBase, IDisposable
 #line hidden
                 , 47, "bps", 48, "mr-4", 49, "width:9em", 50, 
 #line 74 "Pages/PortSettings.razor"
-                                          Device.Serial2Buad
+                                          Device.Serial2Baud
 
 #line default
 #line hidden
                 , 51, global::Microsoft.AspNetCore.Components.EventCallback.Factory.Create<global::LANRAVEL.Core.BaudRate>(this, global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.CreateInferredEventCallback(this, 
 #line 74 "Pages/PortSettings.razor"
-                                                                                                        __value => Device.Serial2Buad = __value, Device.Serial2Buad)), 52, (global::Microsoft.AspNetCore.Components.RenderFragment)((__builder4) => {
+                                                                                                        __value => Device.Serial2Baud = __value, Device.Serial2Baud)), 52, (global::Microsoft.AspNetCore.Components.RenderFragment)((__builder4) => {
                     global::__Blazor.LANRAVEL.App.Pages.PortSettings.TypeInference.CreateMudSelectItem_6(__builder4, 53, 54, 
 #line 78 "Pages/PortSettings.razor"
                                  BaudRate._1200

@@ -13,7 +13,7 @@ namespace Lanravel.Client.Interfaces
         RestResponse<RegisterResponse> Register(string terminalGroupId);
         RestResponse<RegisterResponse> Register(string terminalGroupId, LanravelConfig config);
         RestResponse<IsClientResponse> IsClient(int lanravelClientId);
-        RestResponse<PreAuthorizationResponse> Caclulation(PreAuthorizationBody body);
+        RestResponse<PreAuthorizationResponse> Calculation(PreAuthorizationBody body);
         RestResponse<PreAuthorizationResponse> PreAuthorization(PreAuthorizationBody body);
         RestResponse<ConfirmationResponse> Confirmation(ConfirmationBody body);
         RestResponse<PreAuthorizationResponse> Refund(PreAuthorizationBody body);
@@ -48,7 +48,7 @@ namespace Lanravel.Client.Clients
         public RestResponse<IsClientResponse> IsClient(int lanravelClientId)
             => Execute<IsClientResponse>(_config().ProcessingHost, $"clients/{lanravelClientId}", null);
 
-        public RestResponse<PreAuthorizationResponse> Caclulation(PreAuthorizationBody body)
+        public RestResponse<PreAuthorizationResponse> Calculation(PreAuthorizationBody body)
             => Execute<PreAuthorizationResponse>(_config().ProcessingHost, "calculation", body);
 
         public RestResponse<PreAuthorizationResponse> PreAuthorization(PreAuthorizationBody body)

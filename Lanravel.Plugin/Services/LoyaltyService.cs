@@ -186,7 +186,7 @@ public sealed class LoyaltyService : ILoyaltyService
 
         if (_changeItems != null) preAuthorizationBody = _changeItems(preAuthorizationBody);
 
-        var response = _lanravelClient.Caclulation(preAuthorizationBody);
+        var response = _lanravelClient.Calculation(preAuthorizationBody);
         if (!response.IsSuccessStatusCode)
             return 0;
         order.SetPreAuthorizationInfo(response.Data, _externalDataService);

@@ -129,7 +129,7 @@ namespace Lanravel.Core.Workers
             return order.GetLanravelClientId(_externalDataService).HasValue;
         }
         
-        private bool IsConfrimed(IOrder order)
+        private bool IsConfirmed(IOrder order)
         {
             if (bool.TryParse(_externalDataService.TryGetOrderExternalData(ConfirmedKey, order), out var confirmed))
             {
@@ -142,7 +142,7 @@ namespace Lanravel.Core.Workers
         {
             var refunds = _operationService.GetOrders(true, true)
                 .Where(x => x.Status == Resto.Front.Api.Data.Orders.OrderStatus.Refunded)
-                .Where(IsConfrimed)
+                .Where(IsConfirmed)
                 .Where(x => x.IsRefundRequested(_externalDataService))
                 .ToList();
 

@@ -80,7 +80,7 @@ namespace LANRAVEL.Core.Tests
             await Until(() => Device.UnitIP4 == 77);
             using var cts = new CancellationTokenSource(5000);
             await Device.ApplyNetworkAsync(cts.Token);
-            await Device.AquireNetworkAsync(cts.Token);
+            await Device.AcquireNetworkAsync(cts.Token);
             Assert.Equal(77, Device.UnitIP4);
             await Device.ApplyResetAsync(cts.Token);
             Assert.Equal(20, Device.UnitIP4);

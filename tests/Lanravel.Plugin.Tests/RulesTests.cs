@@ -163,7 +163,7 @@ public class RulesTests
         public RestResponse<RegisterResponse> Register(string terminalGroupId) => throw new NotSupportedException();
         public RestResponse<RegisterResponse> Register(string terminalGroupId, LanravelConfig config) => throw new NotSupportedException();
         public RestResponse<IsClientResponse> IsClient(int lanravelClientId) => throw new NotSupportedException();
-        public RestResponse<PreAuthorizationResponse> Caclulation(PreAuthorizationBody body) => throw new NotSupportedException();
+        public RestResponse<PreAuthorizationResponse> Calculation(PreAuthorizationBody body) => throw new NotSupportedException();
         public RestResponse<ConfirmationResponse> Confirmation(ConfirmationBody body) => throw new NotSupportedException();
         public RestResponse<PreAuthorizationResponse> Refund(PreAuthorizationBody body) => throw new NotSupportedException();
     }

@@ -20,9 +20,9 @@ namespace Plugin.App.Processors
         public string PaymentSystemKey => "lanravel_bonus_key";
         public string PaymentSystemName => "LANRAVEL Bonus";
 
-        public LanravelPaymentProcessor(IOperationService opearationService, ILoyaltyService loyaltyService, ILogger logger)
+        public LanravelPaymentProcessor(IOperationService operationService, ILoyaltyService loyaltyService, ILogger logger)
         {
-            _operationService = opearationService;
+            _operationService = operationService;
             _loyaltyService = loyaltyService;
             _logger = logger;
         }

@@ -18,7 +18,7 @@ namespace Lanravel.Core.Extensions
     /// <summary>
     /// Методы расширения аутофак
     /// </summary>
-    public static class DependenciesExtnensions
+    public static class DependenciesExtensions
     {
         public static void RegisterLanravelCoreDependencies<TViewService>(this ContainerBuilder builder) 
             where TViewService : class, IViewService
