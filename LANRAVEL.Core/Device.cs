@@ -471,7 +471,7 @@ namespace LANRAVEL.Core
             public int[] Indices { get; }
         }
         private static readonly string[][] annunciatorsProperties = Enumerable
-            .Range(0, 11)
+            .Range(0, Annunciators.LENGTH)
             .Select(i => typeof(Device)
                 .GetProperties(System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Instance)
                 .Cast<System.Reflection.PropertyInfo>()
@@ -603,7 +603,7 @@ namespace LANRAVEL.Core
                 return CurrentFieldMode.Test;
             }
 
-            if (currentPort == 6)
+            if (currentPort == (byte)EncoderPort.None)
             {
                 if (BridgeMode > 0 && currentMode < 3 && Fld == 0 && Reencode0)
                 {
@@ -687,7 +687,7 @@ namespace LANRAVEL.Core
             public int[] Indices { get; }
         }
         private static readonly string[][] defaultsProperties = Enumerable
-            .Range(0, 71)
+            .Range(0, Defaults.LENGTH)
             .Select(i => typeof(Device)
                 .GetProperties(System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Instance)
                 .Cast<System.Reflection.PropertyInfo>()
@@ -1653,7 +1653,7 @@ namespace LANRAVEL.Core
             public int[] Indices { get; }
         }
         private static readonly string[][] networkingProperties = Enumerable
-            .Range(0, 20)
+            .Range(0, Networking.LENGTH)
             .Select(i => typeof(Device)
                 .GetProperties(System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Instance)
                 .Cast<System.Reflection.PropertyInfo>()
@@ -2011,7 +2011,7 @@ namespace LANRAVEL.Core
                 case DataId.Networking:
                     resetNetworkReceived = true;
                     {
-                        var start = (int)dataId - 512;
+                        var start = (int)dataId - (int)DataId.Networking;
                         Log.Debug("Notify Networking[{Start}..{End}]", start, start + data.Length);
                         Networking.Receive(start, data);
                         if (Mode == DeviceMode.ConnectingToApp)
@@ -2027,10 +2027,10 @@ namespace LANRAVEL.Core
                     ReceiveVersion(Encoding.UTF8.GetString(data));
                     break;
                 default:
-                    if (dataId >= DataId.Defaults && dataId - DataId.Defaults < 71)
+                    if (dataId >= DataId.Defaults && dataId - DataId.Defaults < Defaults.LENGTH)
                     {
                         resetDefaultsReceived = true;
-                        var start = (int)dataId - 256;
+                        var start = (int)dataId - (int)DataId.Defaults;
                         Log.Debug("Notify Defaults[{Start}..{End}]", start, start + data.Length);
                         Defaults.Receive(start, data);
                         if (Mode == DeviceMode.ConnectingToApp)

@@ -36,7 +36,7 @@ public sealed class PaymentService : Interfaces.IPaymentService
             try
             {
                 bonusPaymentType = _operationService.GetPaymentTypes().SingleOrDefault(item =>
-                            _operationService.GetPaymentSystemKey(item) == "lanravel_bonus_key");
+                            _operationService.GetPaymentSystemKey(item) == LanravelConstants.BonusSystemKey);
             }
             catch (InvalidOperationException e)
             {

@@ -5,6 +5,7 @@ using Resto.Front.Api.Data.Payments;
 using Resto.Front.Api.Data.Security;
 using Resto.Front.Api.Exceptions;
 using Resto.Front.Api.UI;
+using Lanravel.Core;
 using Lanravel.Core.Interfaces;
 using Serilog;
 using System;
@@ -17,8 +18,8 @@ namespace Plugin.App.Processors
         readonly ILoyaltyService _loyaltyService;
         readonly ILogger _logger;
 
-        public string PaymentSystemKey => "lanravel_bonus_key";
-        public string PaymentSystemName => "LANRAVEL Bonus";
+        public string PaymentSystemKey => LanravelConstants.BonusSystemKey;
+        public string PaymentSystemName => LanravelConstants.BonusSystemName;
 
         public LanravelPaymentProcessor(IOperationService operationService, ILoyaltyService loyaltyService, ILogger logger)
         {
