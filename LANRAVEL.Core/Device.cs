@@ -474,7 +474,6 @@ namespace LANRAVEL.Core
             .Range(0, Annunciators.LENGTH)
             .Select(i => typeof(Device)
                 .GetProperties(System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Instance)
-                .Cast<System.Reflection.PropertyInfo>()
                 .Select(p => new { p, attr = p.GetCustomAttribute<NotifyOnAnnunciatorsChangedAttribute>() })
                 .Where(a => a.attr?.Indices.Contains(i) == true)
                 .Select(a => a.p.Name)
@@ -690,7 +689,6 @@ namespace LANRAVEL.Core
             .Range(0, Defaults.LENGTH)
             .Select(i => typeof(Device)
                 .GetProperties(System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Instance)
-                .Cast<System.Reflection.PropertyInfo>()
                 .Select(p => new { p, attr = p.GetCustomAttribute<NotifyOnDefaultsChangedAttribute>() })
                 .Where(a => a.attr?.Indices.Contains(i) == true)
                 .Select(a => a.p.Name)
@@ -747,9 +745,8 @@ namespace LANRAVEL.Core
                 var mode = PortModeSuggestion();
                 if (value == Field2Port)
                 {
-                    var newFld2Port = EncoderPort.None;
                     Field2Mode = EncoderMode.Passthrough; // this will reset Field2Port to None
-                    Defaults.Set(2, (byte)newFld2Port, (byte)Field2Mode);
+                    Defaults.Set(2, (byte)EncoderPort.None, (byte)Field2Mode);
                 }
                 Defaults.Set(0, (byte)value, (byte)mode);
             }
@@ -784,9 +781,8 @@ namespace LANRAVEL.Core
                 var mode = PortModeSuggestion();
                 if (value == Field1Port)
                 {
-                    var newFld1Port = EncoderPort.None;
                     Field1Mode = EncoderMode.Passthrough; // this will reset Field1Port to None
-                    Defaults.Set(0, (byte)newFld1Port, (byte)Field1Mode);
+                    Defaults.Set(0, (byte)EncoderPort.None, (byte)Field1Mode);
                 }
                 Defaults.Set(2, (byte)value, (byte)mode);
             }
@@ -908,11 +904,9 @@ namespace LANRAVEL.Core
             set
             {
                 // D10 and D11 must not be set to the same port
-                var er2Port = ER2Port;
-                if (value == er2Port || value == ERport.Both)
+                if (value == ER2Port || value == ERport.Both)
                 {
                     // so set the other one to none
-                    er2Port = ERport.S1;
                     ER2Mode = ERmode.None;
                     Defaults.Set(11, (byte)0);
                 }
@@ -988,11 +982,9 @@ namespace LANRAVEL.Core
             get => (ERport)(Defaults[11] > 3 ? Defaults[11] - 4 : Defaults[11] > 0 ? Defaults[11] - 1 : 0);
             set
             {
-                var er1Port = ER1Port;
-                if (value == er1Port || value == ERport.Both)
+                if (value == ER1Port || value == ERport.Both)
                 {
                     // so set the other one to none
-                    er1Port = ERport.S1;
                     ER1Mode = ERmode.None;
                     Defaults.Set(10, (byte)0);
                 }
@@ -1656,7 +1648,6 @@ namespace LANRAVEL.Core
             .Range(0, Networking.LENGTH)
             .Select(i => typeof(Device)
                 .GetProperties(System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Instance)
-                .Cast<System.Reflection.PropertyInfo>()
                 .Select(p => new { p, attr = p.GetCustomAttribute<NotifyOnNetworkingChangedAttribute>() })
                 .Where(a => a.attr?.Indices.Contains(i) == true)
                 .Select(a => a.p.Name)
@@ -2050,7 +2041,7 @@ namespace LANRAVEL.Core
 
         private void NotifyPropertiesChanged(IEnumerable<int> indices, string[][] propertiesMap)
         {
-            foreach (var property in indices.Cast<int>().SelectMany(i => propertiesMap[i]).Distinct())
+            foreach (var property in indices.SelectMany(i => propertiesMap[i]).Distinct())
             {
                 OnPropertyChanged(property);
             }

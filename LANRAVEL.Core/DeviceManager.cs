@@ -172,7 +172,7 @@ namespace LANRAVEL.Core
 			if (oldExistence < DeviceExistence.Real && existence == DeviceExistence.Real)
 			{
 				Log.Debug(@"Device {Device} added to device list", device.Id);
-				lock (Items) (Items as ObservableCollection<Device>).Add(device);
+				lock (Items) Items.Add(device);
 			}
 
 			// Typically this is the first port we'll see, so get some information from the port
@@ -186,10 +186,8 @@ namespace LANRAVEL.Core
 					if (args.IsEnabled)
 					{
 						Log.Information(@"Serial port is active app management port; switching device to use it");
-						Device activeDev = device;
 						SerialDevice port0 = await SerialDevice.FromIdAsync(args.Id);
-						activeDev.SwitchManagementPort(port0, port.PortType);
-						activeDev = null;
+						device.SwitchManagementPort(port0, port.PortType);
 						if (devices.TryPromoteToDefault(device.Id))
 						{
 							Log.Information(@"Device {Id} is the default device", device.Id);
@@ -217,10 +215,8 @@ namespace LANRAVEL.Core
 					if (args.IsEnabled)
 					{
 						Log.Information(@"Serial port is active bootloader port; switching device to use it");
-						Device activeDev = device;
 						SerialDevice port0 = await SerialDevice.FromIdAsync(args.Id);
-						activeDev.SwitchManagementPort(port0, port.PortType);
-						activeDev = null;
+						device.SwitchManagementPort(port0, port.PortType);
 						if (devices.TryPromoteToDefault(device.Id))
 						{
 							Log.Information(@"Device {Id} is the default device", device.Id);
@@ -290,7 +286,7 @@ namespace LANRAVEL.Core
 			if (oldExistence < DeviceExistence.Real && existence == DeviceExistence.Real)
 			{
 				Log.Debug(@"Device {Device} added to device list", device.Id);
-				lock (Items) (Items as ObservableCollection<Device>).Add(device);
+				lock (Items) Items.Add(device);
 			}
 
 			// Do whatever else needs to happen
@@ -303,10 +299,8 @@ namespace LANRAVEL.Core
 
 						// This will fail in various ways if the port is still cached, and will block...
 						// We can loosen up if we find we need to.
-						Device activeDev = device;
 						SerialDevice port0 = await SerialDevice.FromIdAsync(args.Id);
-						activeDev.SwitchManagementPort(port0, port.PortType);
-						activeDev = null;
+						device.SwitchManagementPort(port0, port.PortType);
 						if (devices.TryPromoteToDefault(device.Id))
 						{
 							Log.Information(@"Device {Id} is the default device", device.Id);
@@ -339,10 +333,8 @@ namespace LANRAVEL.Core
 
 						// This will fail in various ways if the port is still cached, and will block...
 						// We can loosen up if we find we need to.
-						Device activeDev = device;
 						SerialDevice port0 = await SerialDevice.FromIdAsync(args.Id);
-						activeDev.SwitchManagementPort(port0, port.PortType);
-						activeDev = null;
+						device.SwitchManagementPort(port0, port.PortType);
 						if (devices.TryPromoteToDefault(device.Id))
 						{
 							Log.Information(@"Device {Id} is the default device", device.Id);

@@ -3,7 +3,6 @@ using Microsoft.AspNetCore.Components.Web;
 using MudBlazor;
 using LANRAVEL.App.Shared;
 using LANRAVEL.Core;
-using static LANRAVEL.App.Pages.AudioSettings;
 
 namespace LANRAVEL.App.Pages;
 

@@ -38,7 +38,7 @@ namespace LANRAVEL.App.Pages
 
         void Device_PropertyChanged(object sender, System.ComponentModel.PropertyChangedEventArgs e)
         {
-            InvokeAsync(new Action(StateHasChanged));
+            InvokeAsync(StateHasChanged);
         }
 
         void DeviceManager_DefaultDeviceChanged(object sender, EventArgs e)
@@ -63,7 +63,7 @@ namespace LANRAVEL.App.Pages
                 Device = device;
                 Device.PropertyChanged += Device_PropertyChanged;
 
-                InvokeAsync(new Action(StateHasChanged));
+                InvokeAsync(StateHasChanged);
             }
         }
 

@@ -13,11 +13,11 @@ namespace LANRAVEL.App.Pages
         protected override void BuildRenderTree(RenderTreeBuilder __builder)
         {
             __builder.OpenComponent<MudGrid>(0);
-            __builder.AddAttribute(1, "Class", (object)"decoder");
+            __builder.AddAttribute(1, "Class", "decoder");
             __builder.AddAttribute(2, "ChildContent", (RenderFragment)((__builder2) => {
     __builder2.OpenComponent<MudItem>(3);
-    __builder2.AddAttribute(4, "Class", (object)"d-inline-flex flex-wrap");
-    __builder2.AddAttribute(5, "xs", (object)12);
+    __builder2.AddAttribute(4, "Class", "d-inline-flex flex-wrap");
+    __builder2.AddAttribute(5, "xs", 12);
     __builder2.AddAttribute(6, "ChildContent", (RenderFragment)((__builder3) => {
         __builder3.AddMarkupContent(7, "<div class=\"prop-title-d\">1. Decoder Input</div>\r\n        ");
         __builder3.OpenElement(8, "div");
@@ -36,8 +36,8 @@ namespace LANRAVEL.App.Pages
     __builder2.CloseComponent();
     __builder2.AddMarkupContent(27, "\r\n\r\n    ");
     __builder2.OpenComponent<MudItem>(28);
-    __builder2.AddAttribute(29, "Class", (object)"d-inline-flex flex-wrap");
-    __builder2.AddAttribute(30, "xs", (object)12);
+    __builder2.AddAttribute(29, "Class", "d-inline-flex flex-wrap");
+    __builder2.AddAttribute(30, "xs", 12);
     __builder2.AddAttribute(31, "ChildContent", (RenderFragment)((__builder3) => {
         __builder3.AddMarkupContent(32, "<div class=\"prop-title-d\">2. Decoder Output</div>\r\n        ");
         __builder3.OpenElement(33, "div");
@@ -60,8 +60,8 @@ namespace LANRAVEL.App.Pages
     __builder2.CloseComponent();
     __builder2.AddMarkupContent(55, "\r\n\r\n    ");
     __builder2.OpenComponent<MudItem>(56);
-    __builder2.AddAttribute(57, "Class", (object)"d-inline-flex flex-wrap");
-    __builder2.AddAttribute(58, "xs", (object)12);
+    __builder2.AddAttribute(57, "Class", "d-inline-flex flex-wrap");
+    __builder2.AddAttribute(58, "xs", 12);
     __builder2.AddAttribute(59, "ChildContent", (RenderFragment)((__builder3) => {
         __builder3.AddMarkupContent(60, "<div class=\"prop-title-d\">3. Data Recovery</div>\r\n        ");
         __builder3.OpenElement(61, "div");
@@ -84,8 +84,8 @@ namespace LANRAVEL.App.Pages
     __builder2.CloseComponent();
     __builder2.AddMarkupContent(83, "\r\n\r\n    ");
     __builder2.OpenComponent<MudItem>(84);
-    __builder2.AddAttribute(85, "Class", (object)"d-inline-flex flex-wrap");
-    __builder2.AddAttribute(86, "xs", (object)12);
+    __builder2.AddAttribute(85, "Class", "d-inline-flex flex-wrap");
+    __builder2.AddAttribute(86, "xs", 12);
     __builder2.AddAttribute(87, "ChildContent", (RenderFragment)((__builder3) => {
         __builder3.AddMarkupContent(88, "<div class=\"prop-title-d\">4. Font</div>\r\n        ");
         __builder3.OpenElement(89, "div");
@@ -115,8 +115,8 @@ namespace LANRAVEL.App.Pages
     __builder2.CloseComponent();
     __builder2.AddMarkupContent(122, "\r\n\r\n    ");
     __builder2.OpenComponent<MudItem>(123);
-    __builder2.AddAttribute(124, "Class", (object)"d-inline-flex flex-wrap");
-    __builder2.AddAttribute(125, "xs", (object)12);
+    __builder2.AddAttribute(124, "Class", "d-inline-flex flex-wrap");
+    __builder2.AddAttribute(125, "xs", 12);
     __builder2.AddAttribute(126, "ChildContent", (RenderFragment)((__builder3) => {
         __builder3.AddMarkupContent(127, "<div class=\"prop-title-d\">5. Foreground</div>\r\n        ");
         __builder3.OpenElement(128, "div");
@@ -139,8 +139,8 @@ namespace LANRAVEL.App.Pages
     __builder2.CloseComponent();
     __builder2.AddMarkupContent(150, "\r\n\r\n    ");
     __builder2.OpenComponent<MudItem>(151);
-    __builder2.AddAttribute(152, "Class", (object)"d-inline-flex flex-wrap");
-    __builder2.AddAttribute(153, "xs", (object)12);
+    __builder2.AddAttribute(152, "Class", "d-inline-flex flex-wrap");
+    __builder2.AddAttribute(153, "xs", 12);
     __builder2.AddAttribute(154, "ChildContent", (RenderFragment)((__builder3) => {
         __builder3.AddMarkupContent(155, "<div class=\"prop-title-d\">6. Background</div>\r\n        ");
         __builder3.OpenElement(156, "div");
@@ -163,8 +163,8 @@ namespace LANRAVEL.App.Pages
     __builder2.CloseComponent();
     __builder2.AddMarkupContent(178, "\r\n\r\n    ");
     __builder2.OpenComponent<MudItem>(179);
-    __builder2.AddAttribute(180, "Class", (object)"d-inline-flex flex-wrap");
-    __builder2.AddAttribute(181, "xs", (object)12);
+    __builder2.AddAttribute(180, "Class", "d-inline-flex flex-wrap");
+    __builder2.AddAttribute(181, "xs", 12);
     __builder2.AddAttribute(182, "ChildContent", (RenderFragment)((__builder3) => {
         __builder3.AddMarkupContent(183, "<div class=\"prop-title-d\">7. Window</div>\r\n        ");
         __builder3.OpenElement(184, "div");
@@ -187,8 +187,8 @@ namespace LANRAVEL.App.Pages
     __builder2.CloseComponent();
     __builder2.AddMarkupContent(206, "\r\n\r\n    ");
     __builder2.OpenComponent<MudItem>(207);
-    __builder2.AddAttribute(208, "Class", (object)"d-inline-flex flex-wrap");
-    __builder2.AddAttribute(209, "xs", (object)12);
+    __builder2.AddAttribute(208, "Class", "d-inline-flex flex-wrap");
+    __builder2.AddAttribute(209, "xs", 12);
     __builder2.AddAttribute(210, "ChildContent", (RenderFragment)((__builder3) => {
         __builder3.AddMarkupContent(211, "<div class=\"prop-title-d\">8. Decoded Video</div>\r\n        ");
         __builder3.OpenElement(212, "div");

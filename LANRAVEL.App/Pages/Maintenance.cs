@@ -364,7 +364,7 @@ public class Maintenance : ComponentBase, IDisposable
     {
         base.OnParametersSet();
         Layout.Id = Id;
-        Layout.Title = $"Maintenance";
+        Layout.Title = "Maintenance";
         Layout.MustBeInApp = false;
         DeviceHasChanged();
     }

@@ -21,7 +21,7 @@ namespace Lanravel.Core.Handlers
         private readonly IPaymentService _paymentService;
         private readonly ILogger _logger;
 
-        private readonly CompositeDisposable _subscription = new CompositeDisposable();
+        private readonly CompositeDisposable _subscription;
 
         /// <summary>
         /// Конструктор обработчика навигации по экранам

@@ -16,7 +16,7 @@ namespace Lanravel.Core.Handlers
         private readonly INotificationService _notificationService;
         private readonly ILoyaltyService _loyaltyService;
 
-        private readonly CompositeDisposable _subscription = new CompositeDisposable();
+        private readonly CompositeDisposable _subscription;
 
         /// <summary>
         /// Конструктор обработчика перехода на

@@ -55,7 +55,6 @@ public sealed class LoyaltyService : ILoyaltyService
         _viewService = viewService;
         _lanravelClient = lanravelClient;
         _logger = logger;
-        _changeItems = changeItems;
     }
 
     public bool OnIikoBarcodeScanned((string scannedValue, IOrder order, IOperationService operationService, IViewManager viewManager) tuple)

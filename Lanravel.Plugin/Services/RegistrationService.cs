@@ -96,10 +96,10 @@ namespace Lanravel.Core.Services
             if (result?.Data != null && result.IsSuccessStatusCode)
             {
                 _logger.Information("Регистрация прошла успешно");
-                return new ValueTuple<string, string>(result.Data.ApiKey, result.Data.StoreId);
+                return (result.Data.ApiKey, result.Data.StoreId);
             }
 
-            return new ValueTuple<string, string>(null, null);
+            return (null, null);
         }
     }
 }

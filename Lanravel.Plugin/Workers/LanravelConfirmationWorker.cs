@@ -16,7 +16,7 @@ using System.Linq;
 
 namespace Lanravel.Core.Workers
 {
-    [PrecreationAttribute]
+    [Precreation]
     public class LanravelConfirmationWorker : BaseWorker
     {
         private const string ConfirmedKey = "lanravel-confirmed";
@@ -33,7 +33,7 @@ namespace Lanravel.Core.Workers
             IPaymentService paymentService,
             IExternalDataService externalDataService,
             ILanravelClient lanravelClient,
-            ILogger logger) : base($"LanravelConfirmationWorker", 5.Seconds(), logger)
+            ILogger logger) : base("LanravelConfirmationWorker", 5.Seconds(), logger)
         {
             _lanravelClient = lanravelClient;
             _operationService = operationService;
