@@ -1,5 +1,3 @@
-#pragma warning disable 1591
-
 namespace LANRAVEL.App.Pages
 {
 	using System;
@@ -739,4 +737,3 @@ namespace LANRAVEL.App.Pages
 		private NavigationManager NavigationManager { get; set; }
 	}
 }
-#pragma warning restore 1591

@@ -1,17 +1,12 @@
-namespace @LANRAVEL.App.Pages {
+namespace LANRAVEL.App.Pages {
 using System;
 using global::Microsoft.AspNetCore.Components;
 using MudBlazor;
 using LANRAVEL.Core;
-#line 1 "Pages/PortSettings.razor"
 using LANRAVEL.App.Shared;
-
-#line default
-#line hidden
 [global::Microsoft.AspNetCore.Components.RouteAttribute("/{Id}/ports")]
 public class PortSettings : ComponentBase, IDisposable
 {
-#pragma warning disable 1998
     protected override void BuildRenderTree(global::Microsoft.AspNetCore.Components.Rendering.RenderTreeBuilder __builder)
     {
         __builder.OpenComponent<MudBlazor.MudGrid>(0);
@@ -19,71 +14,40 @@ public class PortSettings : ComponentBase, IDisposable
         __builder.AddAttribute(2, "ChildContent", (global::Microsoft.AspNetCore.Components.RenderFragment)((__builder2) => {
             __builder2.OpenComponent<MudBlazor.MudItem>(3);
             __builder2.AddAttribute(4, "Class", "d-inline-flex flex-wrap");
-            __builder2.AddAttribute(5, "xs", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<int>(
-#line 44 "Pages/PortSettings.razor"
-   12
-
-#line default
-#line hidden
-            ));
+            __builder2.AddAttribute(5, "xs", 12);
             __builder2.AddAttribute(6, "ChildContent", (global::Microsoft.AspNetCore.Components.RenderFragment)((__builder3) => {
                 __builder3.AddMarkupContent(7, "<div class=\"prop-title-d\">1. Serial 1 Baud Rate</div>\r\n        ");
                 __builder3.OpenElement(8, "div");
                 __builder3.AddAttribute(9, "class", "d-inline-flex");
                 global::__Blazor.LANRAVEL.App.Pages.PortSettings.TypeInference.CreateMudSelect_0(__builder3, 10, 11, 
-#line 48 "Pages/PortSettings.razor"
                                       Variant.Outlined
-
-#line default
-#line hidden
                 , 12, "bps", 13, "mr-4", 14, "width:9em", 15, 
-#line 53 "Pages/PortSettings.razor"
                                           Device.Serial1Baud
-
-#line default
-#line hidden
                 , 16, global::Microsoft.AspNetCore.Components.EventCallback.Factory.Create<global::LANRAVEL.Core.BaudRate>(this, global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.CreateInferredEventCallback(this, 
-#line 53 "Pages/PortSettings.razor"
                                                                                                         __value => Device.Serial1Baud = __value, Device.Serial1Baud)), 17, (global::Microsoft.AspNetCore.Components.RenderFragment)((__builder4) => {
                     global::__Blazor.LANRAVEL.App.Pages.PortSettings.TypeInference.CreateMudSelectItem_1(__builder4, 18, 19, 
-#line 57 "Pages/PortSettings.razor"
                                  BaudRate._1200
-
-#line default
-#line hidden
                     , 20, (global::Microsoft.AspNetCore.Components.RenderFragment)((__builder5) => {
                         __builder5.AddContent(21, "1200");
                     }
                     ));
                     __builder4.AddMarkupContent(22, "\r\n                ");
                     global::__Blazor.LANRAVEL.App.Pages.PortSettings.TypeInference.CreateMudSelectItem_2(__builder4, 23, 24, 
-#line 58 "Pages/PortSettings.razor"
                                  BaudRate._2400
-
-#line default
-#line hidden
                     , 25, (global::Microsoft.AspNetCore.Components.RenderFragment)((__builder5) => {
                         __builder5.AddContent(26, "2400");
                     }
                     ));
                     __builder4.AddMarkupContent(27, "\r\n                ");
                     global::__Blazor.LANRAVEL.App.Pages.PortSettings.TypeInference.CreateMudSelectItem_3(__builder4, 28, 29, 
-#line 59 "Pages/PortSettings.razor"
                                  BaudRate._4800
-
-#line default
-#line hidden
                     , 30, (global::Microsoft.AspNetCore.Components.RenderFragment)((__builder5) => {
                         __builder5.AddContent(31, "4800");
                     }
                     ));
                     __builder4.AddMarkupContent(32, "\r\n                ");
                     global::__Blazor.LANRAVEL.App.Pages.PortSettings.TypeInference.CreateMudSelectItem_4(__builder4, 33, 34, 
-#line 60 "Pages/PortSettings.razor"
                                  BaudRate._9600
-
-#line default
-#line hidden
                     , 35, (global::Microsoft.AspNetCore.Components.RenderFragment)((__builder5) => {
                         __builder5.AddContent(36, "9600");
                     }
@@ -97,71 +61,40 @@ public class PortSettings : ComponentBase, IDisposable
             __builder2.AddMarkupContent(37, "\r\n\r\n    ");
             __builder2.OpenComponent<MudBlazor.MudItem>(38);
             __builder2.AddAttribute(39, "Class", "d-inline-flex flex-wrap");
-            __builder2.AddAttribute(40, "xs", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<int>(
-#line 65 "Pages/PortSettings.razor"
-   12
-
-#line default
-#line hidden
-            ));
+            __builder2.AddAttribute(40, "xs", 12);
             __builder2.AddAttribute(41, "ChildContent", (global::Microsoft.AspNetCore.Components.RenderFragment)((__builder3) => {
                 __builder3.AddMarkupContent(42, "<div class=\"prop-title-d\">2. Serial 2 Baud Rate</div>\r\n        ");
                 __builder3.OpenElement(43, "div");
                 __builder3.AddAttribute(44, "class", "d-inline-flex");
                 global::__Blazor.LANRAVEL.App.Pages.PortSettings.TypeInference.CreateMudSelect_5(__builder3, 45, 46, 
-#line 69 "Pages/PortSettings.razor"
                                       Variant.Outlined
-
-#line default
-#line hidden
                 , 47, "bps", 48, "mr-4", 49, "width:9em", 50, 
-#line 74 "Pages/PortSettings.razor"
                                           Device.Serial2Baud
-
-#line default
-#line hidden
                 , 51, global::Microsoft.AspNetCore.Components.EventCallback.Factory.Create<global::LANRAVEL.Core.BaudRate>(this, global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.CreateInferredEventCallback(this, 
-#line 74 "Pages/PortSettings.razor"
                                                                                                         __value => Device.Serial2Baud = __value, Device.Serial2Baud)), 52, (global::Microsoft.AspNetCore.Components.RenderFragment)((__builder4) => {
                     global::__Blazor.LANRAVEL.App.Pages.PortSettings.TypeInference.CreateMudSelectItem_6(__builder4, 53, 54, 
-#line 78 "Pages/PortSettings.razor"
                                  BaudRate._1200
-
-#line default
-#line hidden
                     , 55, (global::Microsoft.AspNetCore.Components.RenderFragment)((__builder5) => {
                         __builder5.AddContent(56, "1200");
                     }
                     ));
                     __builder4.AddMarkupContent(57, "\r\n                ");
                     global::__Blazor.LANRAVEL.App.Pages.PortSettings.TypeInference.CreateMudSelectItem_7(__builder4, 58, 59, 
-#line 79 "Pages/PortSettings.razor"
                                  BaudRate._2400
-
-#line default
-#line hidden
                     , 60, (global::Microsoft.AspNetCore.Components.RenderFragment)((__builder5) => {
                         __builder5.AddContent(61, "2400");
                     }
                     ));
                     __builder4.AddMarkupContent(62, "\r\n                ");
                     global::__Blazor.LANRAVEL.App.Pages.PortSettings.TypeInference.CreateMudSelectItem_8(__builder4, 63, 64, 
-#line 80 "Pages/PortSettings.razor"
                                  BaudRate._4800
-
-#line default
-#line hidden
                     , 65, (global::Microsoft.AspNetCore.Components.RenderFragment)((__builder5) => {
                         __builder5.AddContent(66, "4800");
                     }
                     ));
                     __builder4.AddMarkupContent(67, "\r\n                ");
                     global::__Blazor.LANRAVEL.App.Pages.PortSettings.TypeInference.CreateMudSelectItem_9(__builder4, 68, 69, 
-#line 81 "Pages/PortSettings.razor"
                                  BaudRate._9600
-
-#line default
-#line hidden
                     , 70, (global::Microsoft.AspNetCore.Components.RenderFragment)((__builder5) => {
                         __builder5.AddContent(71, "9600");
                     }
@@ -175,22 +108,12 @@ public class PortSettings : ComponentBase, IDisposable
             __builder2.AddMarkupContent(72, "\r\n\r\n    ");
             __builder2.OpenComponent<MudBlazor.MudItem>(73);
             __builder2.AddAttribute(74, "Class", "d-inline-flex flex-wrap");
-            __builder2.AddAttribute(75, "xs", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<int>(
-#line 86 "Pages/PortSettings.razor"
-   12
-
-#line default
-#line hidden
-            ));
+            __builder2.AddAttribute(75, "xs", 12);
             __builder2.AddAttribute(76, "ChildContent", (global::Microsoft.AspNetCore.Components.RenderFragment)((__builder3) => {
                 __builder3.AddMarkupContent(77, "<div xs=\"6\" class=\"prop-title-d\">3. Ethernet 1 Reroute</div>\r\n        ");
                 __builder3.OpenElement(78, "div");
                 __builder3.AddAttribute(79, "class", 
-#line 87 "Pages/PortSettings.razor"
                        Device.Ser2Ser == LANRAVEL.Core.S2S.Disabled && (Device.ER2Mode != LANRAVEL.Core.ERmode.None && Device.ER2Port != LANRAVEL.Core.ERport.Both || Device.ER2Mode == LANRAVEL.Core.ERmode.None) ? "d-none" : "prop-title-d"
-
-#line default
-#line hidden
                 );
                 __builder3.AddContent(80, "Unavailable");
                 __builder3.CloseElement();
@@ -198,54 +121,29 @@ public class PortSettings : ComponentBase, IDisposable
                 __builder3.OpenElement(82, "div");
                 __builder3.AddAttribute(83, "class", "d-inline-flex");
                 global::__Blazor.LANRAVEL.App.Pages.PortSettings.TypeInference.CreateMudSelect_10(__builder3, 84, 85, 
-#line 91 "Pages/PortSettings.razor"
                                       Variant.Outlined
-
-#line default
-#line hidden
                 , 86, "Mode", 87, 
-#line 92 "Pages/PortSettings.razor"
                              Device.Ser2Ser == LANRAVEL.Core.S2S.Enabled || Device.ER2Mode != LANRAVEL.Core.ERmode.None && Device.ER2Port == LANRAVEL.Core.ERport.Both ? "d-none" : "mr-4"
-
-#line default
-#line hidden
                 , 88, "width:9em", 89, 
-#line 98 "Pages/PortSettings.razor"
                                           Device.ER1Mode
-
-#line default
-#line hidden
                 , 90, global::Microsoft.AspNetCore.Components.EventCallback.Factory.Create<global::LANRAVEL.Core.ERmode>(this, global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.CreateInferredEventCallback(this, 
-#line 98 "Pages/PortSettings.razor"
                                                                                                   __value => Device.ER1Mode = __value, Device.ER1Mode)), 91, (global::Microsoft.AspNetCore.Components.RenderFragment)((__builder4) => {
                     global::__Blazor.LANRAVEL.App.Pages.PortSettings.TypeInference.CreateMudSelectItem_11(__builder4, 92, 93, 
-#line 100 "Pages/PortSettings.razor"
                                  ERmode.None
-
-#line default
-#line hidden
                     , 94, (global::Microsoft.AspNetCore.Components.RenderFragment)((__builder5) => {
                         __builder5.AddContent(95, "Disabled");
                     }
                     ));
                     __builder4.AddMarkupContent(96, "\r\n                ");
                     global::__Blazor.LANRAVEL.App.Pages.PortSettings.TypeInference.CreateMudSelectItem_12(__builder4, 97, 98, 
-#line 101 "Pages/PortSettings.razor"
                                  ERmode.Rs
-
-#line default
-#line hidden
                     , 99, (global::Microsoft.AspNetCore.Components.RenderFragment)((__builder5) => {
                         __builder5.AddContent(100, "Resend");
                     }
                     ));
                     __builder4.AddMarkupContent(101, "\r\n                ");
                     global::__Blazor.LANRAVEL.App.Pages.PortSettings.TypeInference.CreateMudSelectItem_13(__builder4, 102, 103, 
-#line 102 "Pages/PortSettings.razor"
                                  ERmode.Rd
-
-#line default
-#line hidden
                     , 104, (global::Microsoft.AspNetCore.Components.RenderFragment)((__builder5) => {
                         __builder5.AddContent(105, "Redirect");
                     }
@@ -254,19 +152,10 @@ public class PortSettings : ComponentBase, IDisposable
                 ));
                 __builder3.AddMarkupContent(106, "\r\n            ");
                 global::__Blazor.LANRAVEL.App.Pages.PortSettings.TypeInference.CreateMudSelect_14(__builder3, 107, 108, 
-#line 104 "Pages/PortSettings.razor"
                                           Variant.Outlined
-
-#line default
-#line hidden
                 , 109, "Port(s)", 110, Device.ER1Mode == ERmode.None ? "d-none" : "mr-4", 111, "width:10em", 112, 
-#line 109 "Pages/PortSettings.razor"
                                                       Device.ER1Port
-
-#line default
-#line hidden
                 , 113, global::Microsoft.AspNetCore.Components.EventCallback.Factory.Create<global::LANRAVEL.Core.ERport>(this, global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.CreateInferredEventCallback(this, 
-#line 109 "Pages/PortSettings.razor"
                                                                                                                 __value => Device.ER1Port = __value, Device.ER1Port)), 114, (global::Microsoft.AspNetCore.Components.RenderFragment)((__builder4) => {
                     global::__Blazor.LANRAVEL.App.Pages.PortSettings.TypeInference.CreateMudSelectItem_15(__builder4, 115, 116, LANRAVEL.Core.ERport.S1, 117, (global::Microsoft.AspNetCore.Components.RenderFragment)((__builder5) => {
                         __builder5.AddContent(118, "Serial 1");
@@ -274,22 +163,14 @@ public class PortSettings : ComponentBase, IDisposable
                     ));
                     __builder4.AddMarkupContent(119, "\r\n                 ");
                     global::__Blazor.LANRAVEL.App.Pages.PortSettings.TypeInference.CreateMudSelectItem_16(__builder4, 120, 121, 
-#line 113 "Pages/PortSettings.razor"
                                  LANRAVEL.Core.ERport.S2
-
-#line default
-#line hidden
                     , 122, (global::Microsoft.AspNetCore.Components.RenderFragment)((__builder5) => {
                         __builder5.AddContent(123, "Serial 2");
                     }
                     ));
                     __builder4.AddMarkupContent(124, "\r\n                 ");
                     global::__Blazor.LANRAVEL.App.Pages.PortSettings.TypeInference.CreateMudSelectItem_17(__builder4, 125, 126, 
-#line 114 "Pages/PortSettings.razor"
                                  LANRAVEL.Core.ERport.Both
-
-#line default
-#line hidden
                     , 127, (global::Microsoft.AspNetCore.Components.RenderFragment)((__builder5) => {
                         __builder5.AddMarkupContent(128, "Serial 1 & 2");
                     }
@@ -303,60 +184,33 @@ public class PortSettings : ComponentBase, IDisposable
             __builder2.AddMarkupContent(129, "\r\n\r\n    ");
             __builder2.OpenComponent<MudBlazor.MudItem>(130);
             __builder2.AddAttribute(131, "Class", "d-inline-flex flex-wrap");
-            __builder2.AddAttribute(132, "xs", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<int>(
-#line 120 "Pages/PortSettings.razor"
-   12
-
-#line default
-#line hidden
-            ));
+            __builder2.AddAttribute(132, "xs", 12);
             __builder2.AddAttribute(133, "ChildContent", (global::Microsoft.AspNetCore.Components.RenderFragment)((__builder3) => {
                 __builder3.AddMarkupContent(134, "<div class=\"prop-title-d\">4. Ethernet 2 Mode</div>\r\n        ");
                 __builder3.OpenElement(135, "div");
                 __builder3.AddAttribute(136, "class", "d-inline-flex");
                 global::__Blazor.LANRAVEL.App.Pages.PortSettings.TypeInference.CreateMudSelect_18(__builder3, 137, 138, 
-#line 124 "Pages/PortSettings.razor"
                                       Variant.Outlined
-
-#line default
-#line hidden
                 , 139, "Type", 140, "mr-4", 141, "width:9em", 142, 
-#line 129 "Pages/PortSettings.razor"
                                           Device.E2Mode
-
-#line default
-#line hidden
                 , 143, global::Microsoft.AspNetCore.Components.EventCallback.Factory.Create<global::LANRAVEL.Core.EthMode>(this, global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.CreateInferredEventCallback(this, 
-#line 129 "Pages/PortSettings.razor"
                                                                                                         __value => Device.E2Mode = __value, Device.E2Mode)), 144, (global::Microsoft.AspNetCore.Components.RenderFragment)((__builder4) => {
                     global::__Blazor.LANRAVEL.App.Pages.PortSettings.TypeInference.CreateMudSelectItem_19(__builder4, 145, 146, 
-#line 133 "Pages/PortSettings.razor"
                                  EthMode.Data
-
-#line default
-#line hidden
                     , 147, (global::Microsoft.AspNetCore.Components.RenderFragment)((__builder5) => {
                         __builder5.AddContent(148, "Data");
                     }
                     ));
                     __builder4.AddMarkupContent(149, "\r\n                ");
                     global::__Blazor.LANRAVEL.App.Pages.PortSettings.TypeInference.CreateMudSelectItem_20(__builder4, 150, 151, 
-#line 134 "Pages/PortSettings.razor"
                                  EthMode.Audio8
-
-#line default
-#line hidden
                     , 152, (global::Microsoft.AspNetCore.Components.RenderFragment)((__builder5) => {
                         __builder5.AddContent(153, "Audio 8");
                     }
                     ));
                     __builder4.AddMarkupContent(154, "\r\n                ");
                     global::__Blazor.LANRAVEL.App.Pages.PortSettings.TypeInference.CreateMudSelectItem_21(__builder4, 155, 156, 
-#line 135 "Pages/PortSettings.razor"
                                  EthMode.Audio16
-
-#line default
-#line hidden
                     , 157, (global::Microsoft.AspNetCore.Components.RenderFragment)((__builder5) => {
                         __builder5.AddContent(158, "Audio 16");
                     }
@@ -370,22 +224,12 @@ public class PortSettings : ComponentBase, IDisposable
             __builder2.AddMarkupContent(159, "\r\n\r\n    ");
             __builder2.OpenComponent<MudBlazor.MudItem>(160);
             __builder2.AddAttribute(161, "Class", "d-inline-flex flex-wrap");
-            __builder2.AddAttribute(162, "xs", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<int>(
-#line 140 "Pages/PortSettings.razor"
-   12
-
-#line default
-#line hidden
-            ));
+            __builder2.AddAttribute(162, "xs", 12);
             __builder2.AddAttribute(163, "ChildContent", (global::Microsoft.AspNetCore.Components.RenderFragment)((__builder3) => {
                 __builder3.AddMarkupContent(164, "<div xs=\"6\" class=\"prop-title-d\">5. Ethernet 2 Reroute</div>\r\n        ");
                 __builder3.OpenElement(165, "div");
                 __builder3.AddAttribute(166, "class", 
-#line 142 "Pages/PortSettings.razor"
                         Device.E2Mode == EthMode.Data && Device.Ser2Ser == LANRAVEL.Core.S2S.Disabled && (Device.ER1Mode != LANRAVEL.Core.ERmode.None && Device.ER1Port != LANRAVEL.Core.ERport.Both || Device.ER1Mode == LANRAVEL.Core.ERmode.None) ? "d-none" : "prop-title-d"
-
-#line default
-#line hidden
                 );
                 __builder3.AddContent(167, "Unavailable");
                 __builder3.CloseElement();
@@ -393,54 +237,29 @@ public class PortSettings : ComponentBase, IDisposable
                 __builder3.OpenElement(169, "div");
                 __builder3.AddAttribute(170, "class", "d-inline-flex");
                 global::__Blazor.LANRAVEL.App.Pages.PortSettings.TypeInference.CreateMudSelect_22(__builder3, 171, 172, 
-#line 146 "Pages/PortSettings.razor"
                                       Variant.Outlined
-
-#line default
-#line hidden
                 , 173, "Mode", 174, 
-#line 147 "Pages/PortSettings.razor"
                              Device.E2Mode != LANRAVEL.Core.EthMode.Data || Device.Ser2Ser == LANRAVEL.Core.S2S.Enabled || Device.ER1Mode != LANRAVEL.Core.ERmode.None && Device.ER1Port == LANRAVEL.Core.ERport.Both ? "d-none" : "mr-4"
-
-#line default
-#line hidden
                 , 175, "width:9em", 176, 
-#line 153 "Pages/PortSettings.razor"
                                           Device.ER2Mode
-
-#line default
-#line hidden
                 , 177, global::Microsoft.AspNetCore.Components.EventCallback.Factory.Create<global::LANRAVEL.Core.ERmode>(this, global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.CreateInferredEventCallback(this, 
-#line 153 "Pages/PortSettings.razor"
                                                                                                   __value => Device.ER2Mode = __value, Device.ER2Mode)), 178, (global::Microsoft.AspNetCore.Components.RenderFragment)((__builder4) => {
                     global::__Blazor.LANRAVEL.App.Pages.PortSettings.TypeInference.CreateMudSelectItem_23(__builder4, 179, 180, 
-#line 155 "Pages/PortSettings.razor"
                                  ERmode.None
-
-#line default
-#line hidden
                     , 181, (global::Microsoft.AspNetCore.Components.RenderFragment)((__builder5) => {
                         __builder5.AddContent(182, "Disabled");
                     }
                     ));
                     __builder4.AddMarkupContent(183, "\r\n                ");
                     global::__Blazor.LANRAVEL.App.Pages.PortSettings.TypeInference.CreateMudSelectItem_24(__builder4, 184, 185, 
-#line 156 "Pages/PortSettings.razor"
                                  ERmode.Rs
-
-#line default
-#line hidden
                     , 186, (global::Microsoft.AspNetCore.Components.RenderFragment)((__builder5) => {
                         __builder5.AddContent(187, "Resend");
                     }
                     ));
                     __builder4.AddMarkupContent(188, "\r\n                ");
                     global::__Blazor.LANRAVEL.App.Pages.PortSettings.TypeInference.CreateMudSelectItem_25(__builder4, 189, 190, 
-#line 157 "Pages/PortSettings.razor"
                                  ERmode.Rd
-
-#line default
-#line hidden
                     , 191, (global::Microsoft.AspNetCore.Components.RenderFragment)((__builder5) => {
                         __builder5.AddContent(192, "Redirect");
                     }
@@ -449,19 +268,10 @@ public class PortSettings : ComponentBase, IDisposable
                 ));
                 __builder3.AddMarkupContent(193, "\r\n            ");
                 global::__Blazor.LANRAVEL.App.Pages.PortSettings.TypeInference.CreateMudSelect_26(__builder3, 194, 195, 
-#line 159 "Pages/PortSettings.razor"
                                           Variant.Outlined
-
-#line default
-#line hidden
                 , 196, "Port(s)", 197, Device.ER2Mode == ERmode.None ? "d-none" : "mr-4", 198, "width:10em", 199, 
-#line 164 "Pages/PortSettings.razor"
                                                       Device.ER2Port
-
-#line default
-#line hidden
                 , 200, global::Microsoft.AspNetCore.Components.EventCallback.Factory.Create<global::LANRAVEL.Core.ERport>(this, global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.CreateInferredEventCallback(this, 
-#line 164 "Pages/PortSettings.razor"
                                                                                                                 __value => Device.ER2Port = __value, Device.ER2Port)), 201, (global::Microsoft.AspNetCore.Components.RenderFragment)((__builder4) => {
                     global::__Blazor.LANRAVEL.App.Pages.PortSettings.TypeInference.CreateMudSelectItem_27(__builder4, 202, 203, LANRAVEL.Core.ERport.S1, 204, (global::Microsoft.AspNetCore.Components.RenderFragment)((__builder5) => {
                         __builder5.AddContent(205, "Serial 1");
@@ -469,22 +279,14 @@ public class PortSettings : ComponentBase, IDisposable
                     ));
                     __builder4.AddMarkupContent(206, "\r\n                ");
                     global::__Blazor.LANRAVEL.App.Pages.PortSettings.TypeInference.CreateMudSelectItem_28(__builder4, 207, 208, 
-#line 168 "Pages/PortSettings.razor"
                                  LANRAVEL.Core.ERport.S2
-
-#line default
-#line hidden
                     , 209, (global::Microsoft.AspNetCore.Components.RenderFragment)((__builder5) => {
                         __builder5.AddContent(210, "Serial 2");
                     }
                     ));
                     __builder4.AddMarkupContent(211, "\r\n                ");
                     global::__Blazor.LANRAVEL.App.Pages.PortSettings.TypeInference.CreateMudSelectItem_29(__builder4, 212, 213, 
-#line 169 "Pages/PortSettings.razor"
                                  LANRAVEL.Core.ERport.Both
-
-#line default
-#line hidden
                     , 214, (global::Microsoft.AspNetCore.Components.RenderFragment)((__builder5) => {
                         __builder5.AddMarkupContent(215, "Serial 1 & 2");
                     }
@@ -498,22 +300,12 @@ public class PortSettings : ComponentBase, IDisposable
             __builder2.AddMarkupContent(216, "\r\n\r\n    ");
             __builder2.OpenComponent<MudBlazor.MudItem>(217);
             __builder2.AddAttribute(218, "Class", "d-inline-flex flex-wrap");
-            __builder2.AddAttribute(219, "xs", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<int>(
-#line 175 "Pages/PortSettings.razor"
-   12
-
-#line default
-#line hidden
-            ));
+            __builder2.AddAttribute(219, "xs", 12);
             __builder2.AddAttribute(220, "ChildContent", (global::Microsoft.AspNetCore.Components.RenderFragment)((__builder3) => {
                 __builder3.AddMarkupContent(221, "<div class=\"prop-title-d\">6. Serial \"Daisy-Chain\"</div>\r\n        ");
                 __builder3.OpenElement(222, "div");
                 __builder3.AddAttribute(223, "class", 
-#line 177 "Pages/PortSettings.razor"
                        Device.ER1Mode == ERmode.None && Device.ER2Mode == ERmode.None ? "d-none" : "prop-title-d"
-
-#line default
-#line hidden
                 );
                 __builder3.AddContent(224, "Unavailable");
                 __builder3.CloseElement();
@@ -521,43 +313,19 @@ public class PortSettings : ComponentBase, IDisposable
                 __builder3.OpenElement(226, "div");
                 __builder3.AddAttribute(227, "class", "d-inline-flex");
                 global::__Blazor.LANRAVEL.App.Pages.PortSettings.TypeInference.CreateMudSelect_30(__builder3, 228, 229, 
-#line 181 "Pages/PortSettings.razor"
                                       Variant.Outlined
-
-#line default
-#line hidden
                 , 230, "Mode", 231, 
-#line 182 "Pages/PortSettings.razor"
                              Device.ER2Mode != LANRAVEL.Core.ERmode.None || Device.ER1Mode != LANRAVEL.Core.ERmode.None ? "d-none" : "mr-4"
-
-#line default
-#line hidden
                 , 232, "width:9em", 233, 
-#line 186 "Pages/PortSettings.razor"
                                           Device.Ser2Ser
-
-#line default
-#line hidden
                 , 234, global::Microsoft.AspNetCore.Components.EventCallback.Factory.Create<global::LANRAVEL.Core.S2S>(this, global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.CreateInferredEventCallback(this, 
-#line 186 "Pages/PortSettings.razor"
                                                                                                 __value => Device.Ser2Ser = __value, Device.Ser2Ser)), 235, (global::Microsoft.AspNetCore.Components.RenderFragment)((__builder4) => {
                     foreach (var x in Enum.GetValues<LANRAVEL.Core.S2S>())
                     {
                         global::__Blazor.LANRAVEL.App.Pages.PortSettings.TypeInference.CreateMudSelectItem_31(__builder4, 236, 237, 
-#line 188 "Pages/PortSettings.razor"
                                x
-
-#line default
-#line hidden
                         );
-#line 188 "Pages/PortSettings.razor"
                     }
-
-#line default
-#line hidden
-#nullable restore
-#line 188 "Pages/PortSettings.razor"
-                     
                 }
                 ));
                 __builder3.CloseElement();
@@ -567,49 +335,23 @@ public class PortSettings : ComponentBase, IDisposable
             __builder2.AddMarkupContent(238, "\r\n\r\n    ");
             __builder2.OpenComponent<MudBlazor.MudItem>(239);
             __builder2.AddAttribute(240, "Class", "d-inline-flex flex-wrap");
-            __builder2.AddAttribute(241, "xs", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<int>(
-#line 202 "Pages/PortSettings.razor"
-   12
-
-#line default
-#line hidden
-            ));
+            __builder2.AddAttribute(241, "xs", 12);
             __builder2.AddAttribute(242, "ChildContent", (global::Microsoft.AspNetCore.Components.RenderFragment)((__builder3) => {
                 __builder3.AddMarkupContent(243, "<div class=\"prop-title-d\">7. Port with Priority</div>\r\n        ");
                 __builder3.OpenElement(244, "div");
                 __builder3.AddAttribute(245, "class", "d-inline-flex");
                 global::__Blazor.LANRAVEL.App.Pages.PortSettings.TypeInference.CreateMudSelect_32(__builder3, 246, 247, 
-#line 204 "Pages/PortSettings.razor"
                                       Variant.Outlined
-
-#line default
-#line hidden
                 , 248, "Port", 249, "width:9em", 250, 
-#line 206 "Pages/PortSettings.razor"
                                           Device.PortPriority
-
-#line default
-#line hidden
                 , 251, global::Microsoft.AspNetCore.Components.EventCallback.Factory.Create<global::LANRAVEL.Core.EncoderPort>(this, global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.CreateInferredEventCallback(this, 
-#line 206 "Pages/PortSettings.razor"
                                                                                            __value => Device.PortPriority = __value, Device.PortPriority)), 252, (global::Microsoft.AspNetCore.Components.RenderFragment)((__builder4) => {
                     foreach (var x in Enum.GetValues<LANRAVEL.Core.EncoderPort>())
                     {
                         global::__Blazor.LANRAVEL.App.Pages.PortSettings.TypeInference.CreateMudSelectItem_33(__builder4, 253, 254, 
-#line 214 "Pages/PortSettings.razor"
                    x
-
-#line default
-#line hidden
                         );
-#line 214 "Pages/PortSettings.razor"
                     }
-
-#line default
-#line hidden
-#nullable restore
-#line 216 "Pages/PortSettings.razor"
-                     
                 }
                 ));
                 __builder3.CloseElement();
@@ -620,13 +362,6 @@ public class PortSettings : ComponentBase, IDisposable
         ));
         __builder.CloseComponent();
     }
-#pragma warning restore 1998
-#nullable restore
-#line 219 "Pages/PortSettings.razor"
-#pragma warning restore 618
-#pragma warning restore 612
-#pragma warning restore 219
-#pragma warning restore 168
 
     [CascadingParameter] public MainLayout Layout { get; set; }
 
@@ -682,4 +417,3 @@ Device = null;
 }
 }
 }
-#pragma warning restore 1591
