@@ -1,5 +1,5 @@
 // The Razor compiler's TypeInference helpers for the two pages kept in generated form
-// (PortSettings.razor.cs and apps/pages/add_on_2.cs): each opens a MudSelect or MudSelectItem with the
+// (PortSettings.cs and Decoder2Options.cs): each opens a MudSelect or MudSelectItem with the
 // (sequence, value) pairs it is handed, typed by the value.
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
