@@ -221,6 +221,7 @@ public class Maintenance : ComponentBase, IDisposable
         using var cts = new CancellationTokenSource(3000);
         try
         {
+            StrobeProgramException = null;
             Busy = true;
             await Device.ResetFpgaAsync(cts.Token);
         }
@@ -240,6 +241,7 @@ public class Maintenance : ComponentBase, IDisposable
         using var cts = new CancellationTokenSource(6000);
         try
         {
+            ResetException = null;
             Busy = true;
             await Device.EnterBootloaderAsync(cts.Token);
             await Device.EnterAppAsync(cts.Token);
@@ -260,6 +262,7 @@ public class Maintenance : ComponentBase, IDisposable
         using var cts = new CancellationTokenSource(3000);
         try
         {
+            EnterBootloaderException = null;
             Busy = true;
             await Device.EnterBootloaderAsync(cts.Token);
         }
@@ -279,6 +282,7 @@ public class Maintenance : ComponentBase, IDisposable
         using var cts = new CancellationTokenSource(3000);
         try
         {
+            ExitBootloaderException = null;
             Busy = true;
             await Device.EnterAppAsync(cts.Token);
         }
