@@ -32,6 +32,7 @@ namespace LANRAVEL.Core
         private string _appSerial2PortName;
         private string _bootloaderPortName;
         private CancellationTokenSource managementPortCTS = new CancellationTokenSource();
+        private CancellationTokenSource managementPortTaskCTS;
         private readonly static JsonSerializerOptions versionSerializerOptions = new JsonSerializerOptions(JsonSerializerDefaults.Web);
         private readonly Annunciators Annunciators;
         private readonly Networking Networking;
@@ -276,6 +277,9 @@ namespace LANRAVEL.Core
             {
                 Log.Information("Disconnecting management port; stopping old management port task");
             }
+            managementPortTaskCTS?.Cancel();
+            managementPortTaskCTS?.Dispose();
+            managementPortTaskCTS = CancellationTokenSource.CreateLinkedTokenSource(managementPortCTS.Token);
 
             switch (portType)
             {
@@ -283,14 +287,14 @@ namespace LANRAVEL.Core
                     Mode = DeviceMode.ConnectingToApp;
                     resetDefaultsReceived = false;
                     resetNetworkReceived = false;
-                    managementPort = new RunningDevicePort(serialDevice, RunningDevicePortReceiver, managementPortCTS.Token);
+                    managementPort = new RunningDevicePort(serialDevice, RunningDevicePortReceiver, managementPortTaskCTS.Token);
                     RunningDevicePort.ReceiveWorkerTask.ContinueWith(CleanupFactory(managementPort));
-                    ResetRunningDevicePort(managementPortCTS.Token);
+                    ResetRunningDevicePort(managementPortTaskCTS.Token).ContinueWith(task => Log.Error(task.Exception, "Management port reset failed"), TaskContinuationOptions.OnlyOnFaulted);
                     break;
                 case PortType.Bootloader:
                     Mode = DeviceMode.ConnectingToBootloader;
                     managementPort = new BootloadingDevicePort(serialDevice);
-                    BootloadingDevicePortWorker(managementPortCTS.Token).ContinueWith(CleanupFactory(managementPort));
+                    BootloadingDevicePortWorker(managementPortTaskCTS.Token).ContinueWith(CleanupFactory(managementPort));
                     break;
                 default:
                     Mode = DeviceMode.Disconnected;
@@ -653,13 +657,13 @@ namespace LANRAVEL.Core
             };
         }
 
-        [NotifyOnAnnunciatorsChanged(1, 3, 5, 6, 7)]
+        [NotifyOnAnnunciatorsChanged(1, 3, 4, 5, 6, 7)]
         public CurrentFieldMode CurrentField1Mode
         {
             get => ComputeCurrentFieldMode(0, Annunciators[5], Annunciators[6], Annunciators[7]);
         }
 
-        [NotifyOnAnnunciatorsChanged(1, 3, 8, 9, 10)]
+        [NotifyOnAnnunciatorsChanged(1, 3, 4, 8, 9, 10)]
         public CurrentFieldMode CurrentField2Mode
         {
             get => ComputeCurrentFieldMode(1, Annunciators[8], Annunciators[9], Annunciators[10]);
@@ -716,6 +720,18 @@ namespace LANRAVEL.Core
             catch (Exception ex)
             {
                 Log.Error(ex, "Failed to set defaults on device; discarding remaining changes");
+            }
+        }
+
+        private async void SendSetData(DataId id, byte datum)
+        {
+            try
+            {
+                await RunningDevicePort.SendSetDataAsync(id, datum, managementPortCTS.Token);
+            }
+            catch (Exception ex)
+            {
+                Log.Error(ex, "Failed to set {DataId} on device", id);
             }
         }
 
@@ -1578,56 +1594,56 @@ namespace LANRAVEL.Core
         public Color Foreground2Color
         {
             get => (Color)Defaults[63];
-            set => Task.Run(async () => await RunningDevicePort.SendSetDataAsync(DataId.Foreground2Color, (byte)value, managementPortCTS.Token));
+            set => SendSetData(DataId.Foreground2Color, (byte)value);
         }
 
         [NotifyOnDefaultsChanged(64)]
         public Opacity Foreground2Opacity
         {
             get => (Opacity)Defaults[64];
-            set => Task.Run(async () => await RunningDevicePort.SendSetDataAsync(DataId.Foreground2Opacity, (byte)value, managementPortCTS.Token));
+            set => SendSetData(DataId.Foreground2Opacity, (byte)value);
         }
 
         [NotifyOnDefaultsChanged(65)]
         public Color Background2Color
         {
             get => (Color)Defaults[65];
-            set => Task.Run(async () => await RunningDevicePort.SendSetDataAsync(DataId.Background2Color, (byte)value, managementPortCTS.Token));
+            set => SendSetData(DataId.Background2Color, (byte)value);
         }
 
         [NotifyOnDefaultsChanged(66)]
         public Opacity Background2Opacity
         {
             get => (Opacity)Defaults[66];
-            set => Task.Run(async () => await RunningDevicePort.SendSetDataAsync(DataId.Background2Opacity, (byte)value, managementPortCTS.Token));
+            set => SendSetData(DataId.Background2Opacity, (byte)value);
         }
 
         [NotifyOnDefaultsChanged(67)]
         public Color Window2Color
         {
             get => (Color)Defaults[67];
-            set => Task.Run(async () => await RunningDevicePort.SendSetDataAsync(DataId.Window2Color, (byte)value, managementPortCTS.Token));
+            set => SendSetData(DataId.Window2Color, (byte)value);
         }
 
         [NotifyOnDefaultsChanged(68)]
         public Opacity Window2Opacity
         {
             get => (Opacity)Defaults[68];
-            set => Task.Run(async () => await RunningDevicePort.SendSetDataAsync(DataId.Window2Opacity, (byte)value, managementPortCTS.Token));
+            set => SendSetData(DataId.Window2Opacity, (byte)value);
         }
 
         [NotifyOnDefaultsChanged(69)]
         public DecodeVid Decode2Vid
         {
             get => (DecodeVid)Defaults[69];
-            set => Task.Run(async () => await RunningDevicePort.SendSetDataAsync(DataId.Decode2Vid, (byte)value, managementPortCTS.Token));
+            set => SendSetData(DataId.Decode2Vid, (byte)value);
         }
 
         [NotifyOnDefaultsChanged(70)]
         public DecoderOutputSource GPI5Decoder
         {
             get => (DecoderOutputSource)Defaults[70];
-            set => Task.Run(async () => await RunningDevicePort.SendSetDataAsync(DataId.GPI5Decoder, (byte)value, managementPortCTS.Token));
+            set => SendSetData(DataId.GPI5Decoder, (byte)value);
         }
 
         #endregion

@@ -186,7 +186,7 @@ namespace LANRAVEL.Core
 					if (args.IsEnabled)
 					{
 						Log.Information(@"Serial port is active app management port; switching device to use it");
-						SerialDevice port0 = await SerialDevice.FromIdAsync(args.Id);
+						SerialDevice port0 = await SerialDevice.FromIdAsync(args.Id).AsTask(cts.Token);
 						device.SwitchManagementPort(port0, port.PortType);
 						if (devices.TryPromoteToDefault(device.Id))
 						{
@@ -215,7 +215,7 @@ namespace LANRAVEL.Core
 					if (args.IsEnabled)
 					{
 						Log.Information(@"Serial port is active bootloader port; switching device to use it");
-						SerialDevice port0 = await SerialDevice.FromIdAsync(args.Id);
+						SerialDevice port0 = await SerialDevice.FromIdAsync(args.Id).AsTask(cts.Token);
 						device.SwitchManagementPort(port0, port.PortType);
 						if (devices.TryPromoteToDefault(device.Id))
 						{

@@ -37,7 +37,7 @@ namespace LANRAVEL.Core
 
             data.CopyTo(array.AsSpan(offset));
 
-            var span = (1L << (offset + data.Length)) - 1;
+            var span = offset + data.Length >= 64 ? -1L : (1L << (offset + data.Length)) - 1;
             var subtract = (1UL << offset) - 1;
             return (ulong)span & ~subtract;
         }
@@ -91,6 +91,10 @@ namespace LANRAVEL.Core
                     yield return rangeStart..i;
                 }
                 isLastDiff = isDiff;
+            }
+            if (isLastDiff)
+            {
+                yield return rangeStart..64;
             }
         }
 

@@ -69,13 +69,13 @@ public sealed class PaymentService : Interfaces.IPaymentService
             if (currentBonuses == bonuses) 
                 return currentBonuses;
             
-            order = operationService.GetOrderById(order.Id);
             var pointsType = GetBonusPaymentType();
-            var payment = order.Payments.First(item => item.Type.Id == pointsType.Id);
             try
             {
                 RetryIfEntityModified(() =>
                 {
+                    order = operationService.GetOrderById(order.Id);
+                    var payment = order.Payments.First(item => item.Type.Id == pointsType.Id);
                     operationService.DeletePaymentItem(payment, order, _credentials);
                 });
             }
